@@ -298,7 +298,7 @@ public partial class MainWindow : Window
 
     private void ClearLogsButton_Click(object? sender, RoutedEventArgs e)
     {
-        LogTextBlock.Text = string.Empty;
+        LogTextBlock.Inlines?.Clear();
     }
 
     private void C12Page_OpenInStamperRequested(string pdfPath, int pageIndex)
@@ -484,7 +484,7 @@ public partial class MainWindow : Window
             row.Children.Add(page.Kind == PreviewPageKind.Blank
                 ? MakeBlankPageTile(i + 1, 132.0, 82.0)
                 : MakePageTile(page.Title, page.Label, i + 1,
-                    Color.FromArgb(page.Kind == PreviewPageKind.Questions ? (byte)28 : (byte)22, mc.R, mc.G, mc.B), mc, 132.0, 82.0));
+                    Color.FromArgb(page.Kind == PreviewPageKind.Question ? (byte)28 : (byte)22, mc.R, mc.G, mc.B), mc, 132.0, 82.0));
         }
 
         // n tiles of 132 plus n-1 arrows of 24, plus 8 of panel spacing between each of the 2n-1

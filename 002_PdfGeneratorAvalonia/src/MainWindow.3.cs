@@ -27,7 +27,6 @@ using System.Drawing.Printing;
 using System.Printing;
 using System.Threading.Channels;
 using System.Runtime.CompilerServices;
-using PdfFileInfo = PdfGeneratorAvalonia.Controls.PdfFileInfo;
 using Avalonia.Styling;
 using System.Windows.Forms;
 

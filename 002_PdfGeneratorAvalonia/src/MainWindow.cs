@@ -23,8 +23,6 @@ using PdfGeneratorAvalonia.ViewModels;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using WpfColorDialog = System.Windows.Forms.ColorDialog;
-using WpfColorDialogResult = System.Windows.Forms.DialogResult;
 
 namespace PdfGeneratorAvalonia
 {

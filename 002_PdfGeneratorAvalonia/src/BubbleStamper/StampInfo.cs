@@ -4,6 +4,8 @@
  */
 namespace BubbleStamper;
 
+public enum StampType { A, B, C, D, Black }
+
 public sealed class StampInfo {
     public int PageIndex { get; set; }
     public float PdfX { get; set; }             // PDF‑point X

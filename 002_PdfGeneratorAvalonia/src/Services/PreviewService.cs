@@ -38,3 +38,4 @@ public sealed class PreviewService
 
 public sealed record PreviewSequence(int ModelIndex, string ModelName, IReadOnlyList<PreviewPage> Pages);
 public sealed record PreviewPage(string Title, string Label, PreviewPageKind Kind);
+public enum PreviewPageKind { Bubble, Blank, Question }

@@ -8,6 +8,12 @@ namespace PdfGeneratorAvalonia.Services
 {
     public sealed record ScannerDevice(string Id, string Name);
 
+    public enum ScanColorMode { Grayscale, BlackWhite, Color }
+
+    public enum ScanPaperSource { Feeder, Flatbed }
+
+    public enum ScanJobAction { C12Reader, BubbleStamper, PdfSorter }
+
     public sealed class ScannerConfig
     {
         public string DeviceId { get; set; } = "";

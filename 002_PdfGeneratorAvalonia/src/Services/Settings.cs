@@ -46,6 +46,8 @@ namespace PdfGeneratorAvalonia.Services
         public ScannerConfig Scanner { get; set; } = new();
         public List<ScanJobConfig> ScanJobs { get; set; } = new();
         public List<ExamProfile> SavedExams { get; set; } = new();
+        public string LicenseServerUrl { get; set; } = string.Empty;
+        public string LicenseKey { get; set; } = string.Empty;
 
         /// <summary>
         /// Returns defaults when the file is missing, unreadable or invalid JSON, and also when the
@@ -59,6 +61,7 @@ namespace PdfGeneratorAvalonia.Services
                 {
                     var text = IOFile.ReadAllText(FilePath);
                     var settings = JsonSerializer.Deserialize<AppSettings>(text) ?? new AppSettings();
+                    settings.BlankBubblePdfByStage = new(settings.BlankBubblePdfByStage, StringComparer.OrdinalIgnoreCase);
                     // Migration runs only when the PrinterNames list came back empty, so a file
                     // that already lists printers keeps them untouched.
                     if (settings.PrinterNames.Count == 0)
