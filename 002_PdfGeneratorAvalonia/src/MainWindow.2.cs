@@ -314,7 +314,7 @@ public partial class MainWindow : Window
             ToolsPage.NavigateTo(0);
             _activeToolTab = 0;
             UpdateToolTabStyles();
-            ToolsPage.Stamper.LoadDocument(pdfPath, pageIndex, fitToWindow: true);
+            ToolsPage.Stamper.OpenDocumentAtPage(pdfPath, pageIndex);
         }
         catch (Exception ex)
         {

@@ -562,7 +562,7 @@ public partial class BubbleStamperPage : UserControl
 
         if (s.Type == A.StampType.Black)
         {
-            cb.SetColorFill(iTextSharp.text.BaseColor.BLACK);
+            cb.SetColorFill(iTextSharp.text.BaseColor.Black);
             cb.Circle(x, y, r);
             cb.Fill();
             return;
@@ -570,16 +570,16 @@ public partial class BubbleStamperPage : UserControl
 
         // Lettered marks first get an opaque white disc that covers the printed bubble, then a
         // black outline with the same 12% width as the on-screen border.
-        cb.SetColorFill(iTextSharp.text.BaseColor.WHITE);
+        cb.SetColorFill(iTextSharp.text.BaseColor.White);
         cb.Circle(x, y, r);
         cb.FillStroke();
-        cb.SetColorStroke(iTextSharp.text.BaseColor.BLACK);
+        cb.SetColorStroke(iTextSharp.text.BaseColor.Black);
         cb.SetLineWidth(Math.Max(1f, r * 0.12f));
         cb.Circle(x, y, r);
         cb.Stroke();
 
         // Font size is at least 6 pt. A 7 pt radius gives 8.4 pt.
-        var font = iTextSharp.text.FontFactory.GetFont("Helvetica-Bold", Math.Max(6f, r * 1.2f), iTextSharp.text.BaseColor.BLACK);
+        var font = iTextSharp.text.FontFactory.GetFont("Helvetica-Bold", Math.Max(6f, r * 1.2f), iTextSharp.text.BaseColor.Black);
         // Centres the letter horizontally on the mark and lowers its baseline slightly by 12% of
         // the radius.
         iTextSharp.text.pdf.ColumnText.ShowTextAligned(cb, iTextSharp.text.Element.ALIGN_CENTER, new iTextSharp.text.Phrase(s.Type.ToString(), font), x, y - (r * 0.12f), 0);

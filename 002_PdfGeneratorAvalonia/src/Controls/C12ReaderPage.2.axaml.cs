@@ -231,6 +231,7 @@ namespace PdfGeneratorAvalonia.Controls
         {
             // The whole list is rebuilt on every call, including after each click, so row visuals
             // always match the current _pageIndex and _analyses.
+            UpdateNavButtons();
             PageListPanel.Children.Clear();
             PagesCountBadge.Text = _pages.Count.ToString();
             if (_pages.Count == 0) return;

@@ -50,6 +50,65 @@ public partial class C12ReaderPage : UserControl
         UpdateSidebarState();
     }
 
+    // The named controls that BuildLayout registers, looked up in this page's name scope.
+    private Button PrevPageButton => this.FindControl<Button>(nameof(PrevPageButton))!;
+    private Button NextPageButton => this.FindControl<Button>(nameof(NextPageButton))!;
+    private TextBlock FileNameText => this.FindControl<TextBlock>(nameof(FileNameText))!;
+    private ComboBox DpiComboBox => this.FindControl<ComboBox>(nameof(DpiComboBox))!;
+    private NumericUpDown ThresholdUpDown => this.FindControl<NumericUpDown>(nameof(ThresholdUpDown))!;
+    private TextBlock PagesCountBadge => this.FindControl<TextBlock>(nameof(PagesCountBadge))!;
+    private TextBox PageSearchBox => this.FindControl<TextBox>(nameof(PageSearchBox))!;
+    private StackPanel PageListPanel => this.FindControl<StackPanel>(nameof(PageListPanel))!;
+    private Image PageImage => this.FindControl<Image>(nameof(PageImage))!;
+    private TextBlock ZoomLabel => this.FindControl<TextBlock>(nameof(ZoomLabel))!;
+    private TextBlock PageLabel => this.FindControl<TextBlock>(nameof(PageLabel))!;
+    private TextBlock InfoPageNumber => this.FindControl<TextBlock>(nameof(InfoPageNumber))!;
+    private Border InfoTemplateBadge => this.FindControl<Border>(nameof(InfoTemplateBadge))!;
+    private TextBlock InfoTemplateText => this.FindControl<TextBlock>(nameof(InfoTemplateText))!;
+    private Border InfoConfidenceBadge => this.FindControl<Border>(nameof(InfoConfidenceBadge))!;
+    private TextBlock InfoConfidenceText => this.FindControl<TextBlock>(nameof(InfoConfidenceText))!;
+    private TextBlock InfoType => this.FindControl<TextBlock>(nameof(InfoType))!;
+    private TextBlock InfoDimensions => this.FindControl<TextBlock>(nameof(InfoDimensions))!;
+    private TextBlock InfoOrientation => this.FindControl<TextBlock>(nameof(InfoOrientation))!;
+    private TextBlock InfoDpi => this.FindControl<TextBlock>(nameof(InfoDpi))!;
+    private TextBlock InfoFileSize => this.FindControl<TextBlock>(nameof(InfoFileSize))!;
+    private TextBlock UnresolvedCountBadge => this.FindControl<TextBlock>(nameof(UnresolvedCountBadge))!;
+    private StackPanel UnresolvedPanel => this.FindControl<StackPanel>(nameof(UnresolvedPanel))!;
+    private TextBlock ACountBadge => this.FindControl<TextBlock>(nameof(ACountBadge))!;
+    private TextBlock BCountBadge => this.FindControl<TextBlock>(nameof(BCountBadge))!;
+    private TextBlock CCountBadge => this.FindControl<TextBlock>(nameof(CCountBadge))!;
+    private TextBlock DCountBadge => this.FindControl<TextBlock>(nameof(DCountBadge))!;
+    private TextBlock HCountBadge => this.FindControl<TextBlock>(nameof(HCountBadge))!;
+    private TextBlock TotalPagesStatusText => this.FindControl<TextBlock>(nameof(TotalPagesStatusText))!;
+    private TextBlock AnalysisStatusText => this.FindControl<TextBlock>(nameof(AnalysisStatusText))!;
+
+    /// <summary>
+    /// Previous and next are usable only where a page lies in that direction.
+    /// </summary>
+    private void UpdateNavButtons()
+    {
+        PrevPageButton.IsEnabled = _pageIndex > 0;
+        NextPageButton.IsEnabled = _pageIndex < _pages.Count - 1;
+    }
+
+    /// <summary>
+    /// With no pages loaded, the toolbar asks for a folder and the preview is empty.
+    /// </summary>
+    private void UpdateFileDisplay()
+    {
+        if (_pages.Count > 0) return;
+        FileNameText.Text = "Open Folder";
+        PageImage.Source = null;
+        PageLabel.Text = "No page";
+    }
+
+    private void UpdateSidebarState()
+    {
+        RefreshPageList();
+        RefreshInfoPanel(_analyses.TryGetValue(_pageIndex, out var a) ? a : null);
+        UpdateSummaryBar();
+    }
+
     private void BuildLayout()
     {
         // One scope collects every named control; it is attached to this control and sealed only
@@ -117,8 +176,8 @@ public partial class C12ReaderPage : UserControl
         toolbar.Children.Add(Divider(new Thickness(1, 0, 1, 0), 0xFFE2E8F0));
         // Glyph buttons use the square icon-btn class; only the text glyph and its font size
         // differ between them.
-        toolbar.Children.Add(GlyphButton("‹", 14, "Previous page", PrevPageButton_Click));
-        toolbar.Children.Add(GlyphButton("›", 14, "Next page", NextPageButton_Click));
+        toolbar.Children.Add(Named("PrevPageButton", GlyphButton("‹", 14, "Previous page", PrevPageButton_Click)));
+        toolbar.Children.Add(Named("NextPageButton", GlyphButton("›", 14, "Next page", NextPageButton_Click)));
         toolbar.Children.Add(Divider(new Thickness(1, 0, 1, 0), 0xFFE2E8F0));
         toolbar.Children.Add(PillButton("green-pill", "Analyze current page",
             IconLabel("avares://ValsaLin/svg/preview.svg", PlainLabel("Analyze")), AnalyzePageButton_Click));
@@ -660,7 +719,7 @@ public partial class C12ReaderPage : UserControl
             Spacing = 6,
             VerticalAlignment = VerticalAlignment.Center
         };
-        panel.Children.Add(new Svg(new Uri("avares://ValsaLin/"))
+        panel.Children.Add(new Avalonia.Svg.Skia.Svg(new Uri("avares://ValsaLin/"))
         {
             Path = iconPath,
             Width = 16,

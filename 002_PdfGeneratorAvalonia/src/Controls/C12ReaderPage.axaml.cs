@@ -78,17 +78,6 @@ public partial class C12ReaderPage : UserControl
     /// </summary>
     private int _threshold = 140;
 
-    // ── Ctor ──────────────────────────────────────────────────────────────────
-    public C12ReaderPage()
-    {
-        InitializeComponent();
-        // Preselects the second DPI entry; DpiComboBox_SelectionChanged takes _analysisDpi from an
-        // item's text only when that text parses as a number, otherwise the 200 default remains.
-        DpiComboBox.SelectedIndex = 1;
-        RefreshInfoPanel(null);
-        UpdateSummaryBar();
-    }
-
     // ── Button handlers ───────────────────────────────────────────────────────
     private async void OpenPdfButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
@@ -169,6 +158,10 @@ public partial class C12ReaderPage : UserControl
     public void ReleasePdfHandles()
     {
         DisposeAll();
+        // The lists still show the released pages; they are emptied so no row points past _pages.
+        _pageIndex = 0;
+        UpdateFileDisplay();
+        UpdateSidebarState();
         _pageSdBmp?.Dispose();
         _pageSdBmp = null;
         _pageAvBmp?.Dispose();
@@ -369,7 +362,7 @@ public partial class C12ReaderPage : UserControl
         // 1. Detect 6 outer squares
         var outerDets = new List<C12PointDetection>();
         foreach (var pt in tmpl.Outer)
-            outerDets.Add(DetectDarkSquare(bmp, pt.Name, pt.Point, GetSearchRadius(_analysisDpi, isOuter: true)));
+            outerDets.Add(DetectDarkSquare(bmp, pt.Name, pt.Point, GetSearchRadius(_analysisDpi, outer: true)));
 
         int outerFound = outerDets.Count(d => d.Found);
         // Math.Max guards against division by zero when a template has no outer points.
