@@ -733,7 +733,7 @@ namespace StudentExamStudio.ViewModels
 
         /// <summary>
         /// After confirmation, removes the student and every record keyed by its Id: exam packets,
-        /// subject retakes and corrections.
+        /// hall assignment, subject retakes and corrections.
         /// </summary>
         private void DeleteSelected()
         {
@@ -752,6 +752,7 @@ namespace StudentExamStudio.ViewModels
 
             _main.State.Students.RemoveAll(s => s.Id == id);
             _main.State.ExamPackets_RemoveForStudent(id);
+            _main.State.HallAssignments.RemoveAll(x => x.StudentId == id);
             _main.State.SubjectRetakes.RemoveAll(x => x.StudentId == id);
             _main.State.Corrections.RemoveAll(c => c.StudentId == id);
 
