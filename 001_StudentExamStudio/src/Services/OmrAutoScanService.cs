@@ -1866,7 +1866,8 @@ public static class OmrAutoScanService
 
     /// <summary>
     /// Looks up the student by id first and by student number second, both without case, and takes
-    /// the first match of each; null only when neither matches.
+    /// the first match of each; null only when neither matches. The printed QR carries only the
+    /// digits of the number, so "S-24010" is also found by "24010" when no number matches as is.
     /// </summary>
     private static StudentExamStudio.Models.Student? ResolveStudent(AppState state, string? studentId, string? studentNumber)
     {
@@ -1881,7 +1882,8 @@ public static class OmrAutoScanService
 
         if (!string.IsNullOrWhiteSpace(studentNumber))
         {
-            var byNumber = state.Students.FirstOrDefault(x => string.Equals(x.StudentNumber, studentNumber, StringComparison.OrdinalIgnoreCase));
+            var byNumber = state.Students.FirstOrDefault(x => string.Equals(x.StudentNumber, studentNumber, StringComparison.OrdinalIgnoreCase))
+                ?? state.Students.FirstOrDefault(x => new string(x.StudentNumber.Where(char.IsDigit).ToArray()) == studentNumber);
             if (byNumber != null)
             {
                 return byNumber;
