@@ -151,6 +151,8 @@ public sealed class RelayCommand : ICommand
 
 public sealed class ResultRow
 {
+    public string ExamId { get; set; } = string.Empty;
+    public string StudentId { get; set; } = string.Empty;
     public string StudentName { get; set; } = string.Empty;
     public string StudentNumber { get; set; } = string.Empty;
     public string ExamTitle { get; set; } = string.Empty;

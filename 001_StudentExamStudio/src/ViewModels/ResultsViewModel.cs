@@ -108,6 +108,8 @@ public sealed class ResultsViewModel : ViewModelBase
                     var exam    = state.Exams.FirstOrDefault(e => e.Id == c.ExamId);
                     return new ResultRow
                     {
+                        ExamId        = c.ExamId,
+                        StudentId     = c.StudentId,
                         StudentName   = student?.FullName ?? "Unknown",
                         StudentNumber = student?.StudentNumber ?? "-",
                         ExamTitle     = exam?.Title ?? "Unknown",
@@ -327,13 +329,8 @@ public sealed class ResultsViewModel : ViewModelBase
             MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
 
         var state = _main.State;
-        // Finds the first correction whose student's full name and percentage both equal the
-        // selected row's.
-        var corr = state.Corrections.FirstOrDefault(c =>
-        {
-            var st = state.Students.FirstOrDefault(s => s.Id == c.StudentId);
-            return st?.FullName == SelectedResult.StudentName && c.Percentage == SelectedResult.Percentage;
-        });
+        // Finds the correction of the selected row's exam and student.
+        var corr = state.Corrections.FirstOrDefault(c => c.ExamId == SelectedResult.ExamId && c.StudentId == SelectedResult.StudentId);
         // When nothing matches, nothing is removed, but the state is still saved and the list
         // rebuilt.
         if (corr != null) state.Corrections.Remove(corr);
