@@ -20,8 +20,9 @@ public static class TestSetup
     [ModuleInitializer]
     internal static void UseTemporaryFolders()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // The folders must exist: otherwise GetFolderPath gives an empty path here.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         Environment.SetEnvironmentVariable(StudentExamStudio.Services.LicenseEncryptionProvider.KeyEnvironmentVariable, null);
     }
 
