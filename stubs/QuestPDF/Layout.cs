@@ -5,6 +5,7 @@
  * Columns remember which items are already drawn, so content flows onto new pages.
  */
 using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 using QuestPDF.Infrastructure;
 
 namespace QuestPDF.Elements;
@@ -36,7 +37,12 @@ internal sealed class LayoutContext
     {
         if (!_fonts.TryGetValue((family, size, bold), out var font))
         {
-            font = new XFont(family, size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, XPdfFontOptions.UnicodeDefault);
+            // PDFsharp's font subset loses parts of DejaVu's composed Arabic letter forms, so
+            // that font is embedded whole.
+            var options = family == TextBlock.RightToLeftFamily
+                ? new XPdfFontOptions(PdfFontEncoding.Unicode, PdfFontEmbedding.EmbedCompleteFontFile)
+                : XPdfFontOptions.UnicodeDefault;
+            font = new XFont(family, size, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, options);
             _fonts[(family, size, bold)] = font;
         }
 

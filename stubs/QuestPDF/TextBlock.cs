@@ -2,7 +2,7 @@
  * Stand-in for QuestPDF's text element: spans of text with their own styles, wrapped into lines
  * at spaces (a word wider than the line is broken between characters), measured with PDFsharp's
  * XGraphics.MeasureString and drawn on a common baseline per line. Spans holding Arabic or Hebrew
- * letters are set in DejaVu Sans, which has those glyphs (no right-to-left shaping is done).
+ * letters are set in DejaVu Sans, which has those glyphs; RightToLeft shapes and orders them.
  */
 using PdfSharp.Drawing;
 using QuestPDF.Infrastructure;
@@ -17,7 +17,7 @@ internal sealed class TextSpan
 
 internal sealed class TextBlock : Element
 {
-    private const string RightToLeftFamily = "DejaVu Sans";
+    public const string RightToLeftFamily = "DejaVu Sans";
 
     private readonly record struct Piece(string Text, XFont Font, XColor Color, double Width);
 
@@ -72,6 +72,7 @@ internal sealed class TextBlock : Element
             }
 
             var fonts = current.Select(piece => piece.Font).DefaultIfEmpty(lastFont!).ToList();
+            ToVisualOrder(current);
             lines.Add(new Line(current, width, fonts.Max(Ascent), fonts.Max(LineHeight)));
             current = new List<Piece>();
             width = 0;
@@ -80,12 +81,13 @@ internal sealed class TextBlock : Element
         foreach (var span in Spans)
         {
             var style = span.Style.Over(Style).Over(context.PageStyle);
-            var family = span.Text.Any(IsRightToLeft) ? RightToLeftFamily : style.Family ?? "Arial";
+            var rightToLeft = span.Text.Any(RightToLeft.IsRightToLeft);
+            var family = rightToLeft ? RightToLeftFamily : style.Family ?? "Arial";
             var font = context.Font(family, style.Size ?? 12, style.IsBold ?? false);
             var color = StyledBox.ToXColor(style.Color ?? "#000000");
             lastFont = font;
 
-            foreach (var token in Tokens(span.Text))
+            foreach (var token in Tokens(rightToLeft ? RightToLeft.Shape(span.Text) : span.Text))
             {
                 if (token == "\n")
                 {
@@ -135,6 +137,30 @@ internal sealed class TextBlock : Element
     }
 
     /// <summary>
+    /// Turns round each run of right-to-left words in a line, with the spaces between them, and the
+    /// letters of each such word.
+    /// </summary>
+    private static void ToVisualOrder(List<Piece> line)
+    {
+        for (var start = 0; start < line.Count; start++)
+        {
+            if (!line[start].Text.Any(RightToLeft.IsRightToLeft))
+                continue;
+            var end = start;
+            for (var i = start + 1; i < line.Count && (line[i].Text.Any(RightToLeft.IsRightToLeft) || line[i].Text.Trim().Length == 0); i++)
+            {
+                if (line[i].Text.Trim().Length > 0)
+                    end = i;
+            }
+
+            line.Reverse(start, end - start + 1);
+            for (var i = start; i <= end; i++)
+                line[i] = line[i] with { Text = RightToLeft.Reverse(line[i].Text) };
+            start = end;
+        }
+    }
+
+    /// <summary>
     /// Words, runs of spaces and line breaks, in order.
     /// </summary>
     private static IEnumerable<string> Tokens(string text)
@@ -153,6 +179,4 @@ internal sealed class TextBlock : Element
     private static double Ascent(XFont font) => font.Size * font.Metrics.Ascent / font.Metrics.UnitsPerEm;
 
     private static double LineHeight(XFont font) => font.Size * (font.Metrics.Ascent + font.Metrics.Descent) / font.Metrics.UnitsPerEm;
-
-    private static bool IsRightToLeft(char ch) => ch is >= '\u0590' and <= '\u08FF' or >= '\uFB1D' and <= '\uFEFC';
 }
