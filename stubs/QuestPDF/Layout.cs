@@ -224,10 +224,13 @@ internal sealed class Column : Element
 
 /// <summary>
 /// Items side by side: constant items have their width, auto items their content's width, and
-/// relative items share what is left in proportion to their sizes.
+/// relative items share what is left in proportion to their sizes. When the row goes on over
+/// pages, items already drawn whole are left empty on the next.
 /// </summary>
 internal sealed class Row : Element
 {
+    private readonly HashSet<int> _done = new();
+
     public List<(ContainerElement Slot, double? Constant, double Relative, bool Auto)> Items { get; } = new();
     public double Spacing { get; set; }
 
@@ -238,6 +241,8 @@ internal sealed class Row : Element
         var fit = Fit.Full;
         for (var index = 0; index < Items.Count; index++)
         {
+            if (_done.Contains(index))
+                continue;
             var plan = Items[index].Slot.Measure(context, new XSize(widths[index], available.Height));
             if (plan.Fit == Fit.Wrap || plan.Height > available.Height + Epsilon)
                 return SpacePlan.Wrap;
@@ -255,9 +260,17 @@ internal sealed class Row : Element
         var x = area.X;
         for (var index = 0; index < Items.Count; index++)
         {
-            Items[index].Slot.Draw(context, new XRect(x, area.Y, widths[index], area.Height));
+            var slot = new XRect(x, area.Y, widths[index], area.Height);
             x += widths[index] + Spacing;
+            if (_done.Contains(index))
+                continue;
+            if (Items[index].Slot.Measure(context, slot.Size).Fit == Fit.Full)
+                _done.Add(index);
+            Items[index].Slot.Draw(context, slot);
         }
+
+        if (_done.Count == Items.Count)
+            _done.Clear();
     }
 
     private double[] Widths(LayoutContext context, XSize available)
