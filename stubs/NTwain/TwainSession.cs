@@ -17,29 +17,22 @@ public sealed class PlatformInfo
 }
 
 /// <summary>
-/// Holds the window handle whose message loop TWAIN messages would go through.
+/// Would route TWAIN messages through the given window's message loop; there are none here.
 /// </summary>
 public sealed class WpfMessageLoopHook
 {
     public WpfMessageLoopHook(IntPtr windowHandle)
     {
-        WindowHandle = windowHandle;
     }
-
-    public IntPtr WindowHandle { get; }
 }
 
 public sealed class TwainSession : IEnumerable<DataSource>
 {
-    private readonly List<DataSource> _sources = new();
+    private readonly List<DataSource> _sources = new(); // no source manager, so it stays empty
 
     public TwainSession(TWIdentity appId)
     {
-        AppId = appId;
     }
-
-    public TWIdentity AppId { get; }
-    public bool IsOpen { get; private set; }
 
 #pragma warning disable CS0067 // raised by a scanner, and none is present
     public event EventHandler<TransferReadyEventArgs>? TransferReady;
@@ -52,18 +45,9 @@ public sealed class TwainSession : IEnumerable<DataSource>
     /// <summary>
     /// Opens the session; no source manager is installed, so it lists no data sources.
     /// </summary>
-    public ReturnCode Open(WpfMessageLoopHook messageLoopHook)
-    {
-        IsOpen = true;
-        return ReturnCode.Success;
-    }
+    public ReturnCode Open(WpfMessageLoopHook messageLoopHook) => ReturnCode.Success;
 
-    public ReturnCode Close()
-    {
-        IsOpen = false;
-        _sources.Clear();
-        return ReturnCode.Success;
-    }
+    public ReturnCode Close() => ReturnCode.Success;
 
     public IEnumerator<DataSource> GetEnumerator() => _sources.GetEnumerator();
 
@@ -78,28 +62,16 @@ public sealed class DataSource
     }
 
     public string Name { get; }
-    public bool IsOpen { get; private set; }
     public Capabilities Capabilities { get; } = new();
 
-    public ReturnCode Open()
-    {
-        IsOpen = true;
-        return ReturnCode.Success;
-    }
+    public ReturnCode Open() => ReturnCode.Success;
 
-    public ReturnCode Close()
-    {
-        IsOpen = false;
-        return ReturnCode.Success;
-    }
+    public ReturnCode Close() => ReturnCode.Success;
 
     /// <summary>
     /// A device would start feeding pages here; without one nothing can be enabled.
     /// </summary>
-    public ReturnCode Enable(SourceEnableMode mode, bool modal, IntPtr windowHandle)
-    {
-        return ReturnCode.Failure;
-    }
+    public ReturnCode Enable(SourceEnableMode mode, bool modal, IntPtr windowHandle) => ReturnCode.Failure;
 }
 
 /// <summary>
