@@ -21,10 +21,10 @@ public class MainWindowTests
     /// <summary>
     /// Opens the window as App does after the licence check, on fresh settings.
     /// </summary>
-    private static MainWindow Open()
+    private static MainWindow Open(bool keepSettings = false)
     {
         var settings = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "PdfMerger", "settings.json");
-        if (File.Exists(settings)) File.Delete(settings);
+        if (File.Exists(settings) && !keepSettings) File.Delete(settings);
         var window = new MainWindow();
         window.Show();
         return window;
@@ -156,6 +156,24 @@ public class MainWindowTests
         Assert.Equal(["Hall 1"], Get<WrapPanel>(window, "HallsMatrixPanel").Children.OfType<CheckBox>().Select(c => c.Content));
         Assert.Equal("2", Get<TextBlock>(window, "SummaryStudentsText").Text);
         Directory.Delete(package, true);
+    }
+
+    [AvaloniaFact]
+    public void After_a_restart_a_stage_typed_in_other_case_brings_back_its_blank_sheet()
+    {
+        var first = Open();
+        var blank = Pdfs.Write(Path.Combine(_root, "blank.pdf"), 350);
+        Get<TextBox>(first, "StageTextBox").Text = "Final";
+        Get<InputCard>(first, "BlankBubblePdfCard").Path = blank;
+        Dispatcher.UIThread.RunJobs();
+        first.Close();
+
+        var second = Open(keepSettings: true);
+        Get<InputCard>(second, "BlankBubblePdfCard").Path = "";
+        Get<TextBox>(second, "StageTextBox").Text = "final";
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(blank, Get<InputCard>(second, "BlankBubblePdfCard").Path);
     }
 
     [AvaloniaFact]
