@@ -323,6 +323,33 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// A finished scan job opens its PDF in the tool its action names, which is shown the way the
+    /// C12 to stamper request shows the stamper. The C12 reader opens the folder the scan was saved
+    /// in.
+    /// </summary>
+    private async void ScannerPage_ScanJobCompleted(ScanJobAction action, string pdfPath)
+    {
+        try
+        {
+            var idx = action switch { ScanJobAction.BubbleStamper => 0, ScanJobAction.PdfSorter => 1, _ => 3 };
+            NavList.SelectedIndex = 2;
+            ToolsPage.NavigateTo(idx);
+            _activeToolTab = idx;
+            UpdateToolTabStyles();
+            if (action == ScanJobAction.BubbleStamper)
+                ToolsPage.Stamper.OpenDocumentAtPage(pdfPath, 0);
+            else if (action == ScanJobAction.PdfSorter)
+                ToolsPage.Sorter.LoadPdfFromExternal(pdfPath);
+            else
+                await ToolsPage.C12Reader.LoadFolderFromExternalAsync(Path.GetDirectoryName(pdfPath) ?? pdfPath);
+        }
+        catch (Exception ex)
+        {
+            AppendLog(ex.Message, LogKind.Error);
+        }
+    }
+
     private async void GenerateButton_Click(object? sender, RoutedEventArgs e)
     {
         // RunGenerationAsync logs validation and run errors itself, so these async void handlers

@@ -61,7 +61,7 @@ namespace PdfGeneratorAvalonia
             // Built right after InitializeComponent because the named controls only exist from
             // that point, and UpdateToolTabStyles reads _titleToolTabs.
             _pages = new Control[] { SetupPage, PrintingPage, ToolsPage };
-            _titleToolTabs = new[] { TitleBtnStamper, TitleBtnSorter, TitleBtnAlignment, TitleBtnChecker };
+            _titleToolTabs = new[] { TitleBtnStamper, TitleBtnSorter, TitleBtnAlignment, TitleBtnChecker, TitleBtnScanner };
             UpdateToolTabStyles();
             _viewModel = new MainWindowViewModel();
             DataContext = _viewModel;
@@ -84,6 +84,9 @@ namespace PdfGeneratorAvalonia
             InitializeExchangeWatcher();
             ToolsPage.C12Reader.UseModelDetection = _settings.UseModelDetection;
             ToolsPage.C12Reader.UpdateScannerStatus(_settings.Scanner);
+            // The scanner page keeps its hardware settings and scan jobs in the window's settings.
+            ToolsPage.Scanner.LoadFromSettings(_settings);
+            ToolsPage.Scanner.ScanJobCompleted += ScannerPage_ScanJobCompleted;
             RefreshPreviewCanvas();
             // Cancels a running print job before disposing its token source and the view model, so
             // background work sees cancellation first.

@@ -1,5 +1,5 @@
 /*
- * Exposes four tool pages declared in the markup and shows exactly one of them at a time, chosen
+ * Exposes five tool pages declared in the markup and shows exactly one of them at a time, chosen
  * by its position in a fixed list.
  */
 using Avalonia;
@@ -19,6 +19,7 @@ namespace PdfGeneratorAvalonia.Controls
         public PdfSorterPage Sorter => SorterPage;
         public CalibrationPage Calibration => CalibratePage;
         public C12ReaderPage C12Reader => C12Page;
+        public ScannerPage Scanner => ScanPage;
 
         /// <summary>
         /// All child pages, in the order used by NavigateTo.
@@ -29,13 +30,14 @@ namespace PdfGeneratorAvalonia.Controls
         {
             InitializeComponent();
             // Built after InitializeComponent, which assigns the named pages; this order fixes the
-            // indexes, so 0 is the stamper and 3 the C12 reader.
+            // indexes, so 0 is the stamper, 3 the C12 reader and 4 the scanner.
             _subPages = new Control[]
             {
                 StamperPage,
                 SorterPage,
                 CalibratePage,
                 C12Page,
+                ScanPage,
             };
         }
 
@@ -45,7 +47,7 @@ namespace PdfGeneratorAvalonia.Controls
             if (index < 0 || index >= _subPages.Length) return;
             for (int i = 0; i < _subPages.Length; i++)
             {
-                // NavigateTo(2) shows the calibration page and hides the other three.
+                // NavigateTo(2) shows the calibration page and hides the other four.
                 _subPages[i].IsVisible = (i == index);
             }
         }
