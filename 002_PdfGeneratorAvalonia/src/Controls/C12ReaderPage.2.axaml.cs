@@ -3,9 +3,10 @@
  * applies plane homographies with a small least-squares solver, and redraws the page list, info
  * panel, model counts and unresolved-page list. These parts share state held in fields: _pages,
  * _analyses keyed by page position, _thumbCache, _pdfCache, _pageIndex and the current page
- * bitmaps. Clicking a row in either list sets _pageIndex, fetches the PDF through the cache,
- * awaits the render, then redraws the page list and the info panel, in that order. When the
- * control leaves the visual tree, the thumbnails, cached documents and page bitmaps are disposed.
+ * bitmaps. Clicking a page-list row sets _pageIndex, fetches the PDF through the cache, awaits
+ * the render, then redraws the page list and the info panel, in that order; clicking an
+ * unresolved row opens that page in the stamper. When the control leaves the visual tree, the
+ * thumbnails, cached documents and page bitmaps are disposed.
  */
 using System;
 using System.Collections.Generic;
@@ -486,16 +487,9 @@ namespace PdfGeneratorAvalonia.Controls
                 Child = stack
             };
 
-            // The handler captures the method parameter, so each row keeps its own index. It then
-            // follows the same render-then-refresh sequence as the page list.
-            border.PointerPressed += async (_, _) =>
-            {
-                _pageIndex = pageIndex;
-                _currentPdf = GetPdf(_pages[_pageIndex].PdfPath);
-                await RenderCurrentPageAsync();
-                RefreshPageList();
-                RefreshInfoPanel(_analyses.TryGetValue(pageIndex, out var a) ? a : null);
-            };
+            // As the label says, a click opens this page in the stamper: the handler releases this
+            // page's PDF handles and raises OpenInStamperRequested with the row's file and page.
+            border.PointerPressed += CreateOpenInStamperHandler(item);
 
             return border;
         }
