@@ -248,9 +248,11 @@ public partial class MainWindow : Window
     private void SettingsCard_SettingsChanged(object? sender, EventArgs e)
     {
         // Settings are saved first so that _settings holds the new values. The model-detection
-        // flag is then copied from _settings, and the views are rebuilt from the new values.
+        // flag and the models count are then copied from _settings, and the views are rebuilt
+        // from the new values.
         SaveSettingsFromUi();
         ToolsPage.C12Reader.UseModelDetection = _settings.UseModelDetection;
+        ToolsPage.C12Reader.ModelsCount = _settings.ModelsCount;
         RefreshQuestionPagesInfo();
         RefreshSetupSummary();
         RefreshPreviewCanvas();

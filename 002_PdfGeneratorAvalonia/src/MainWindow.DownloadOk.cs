@@ -69,9 +69,10 @@ public partial class MainWindow : Window
         }
 
         _settings.Save();
-        // The model detection flag is also copied onto ToolsPage.C12Reader, so it follows the
-        // value just saved.
+        // The model detection flag and the models count are also copied onto ToolsPage.C12Reader,
+        // so they follow the values just saved.
         ToolsPage.C12Reader.UseModelDetection = _settings.UseModelDetection;
+        ToolsPage.C12Reader.ModelsCount = _settings.ModelsCount;
     }
 
     private void InputPath_Changed(object? sender, EventArgs e)

@@ -83,6 +83,7 @@ namespace PdfGeneratorAvalonia
             LoadSettingsIntoUi();
             InitializeExchangeWatcher();
             ToolsPage.C12Reader.UseModelDetection = _settings.UseModelDetection;
+            ToolsPage.C12Reader.ModelsCount = _settings.ModelsCount;
             ToolsPage.C12Reader.UpdateScannerStatus(_settings.Scanner);
             // The scanner page keeps its hardware settings and scan jobs in the window's settings.
             ToolsPage.Scanner.LoadFromSettings(_settings);

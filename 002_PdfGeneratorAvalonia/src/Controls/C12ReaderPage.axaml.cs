@@ -39,6 +39,11 @@ public partial class C12ReaderPage : UserControl
     private const float BaseHeight = 3520f;
 
     public bool UseModelDetection { get; set; } = true;
+    /// <summary>
+    /// Without detection, generation gives student i model i % ModelsCount; the sequential
+    /// analysis cycles over the same number of letters.
+    /// </summary>
+    public int ModelsCount { get; set; } = 4;
 
     public event Action<string, int>? OpenInStamperRequested;
     public ScannerConfig? ScannerConfig { get; set; }
@@ -438,14 +443,15 @@ public partial class C12ReaderPage : UserControl
         };
     }
 
-    private static C12PageAnalysis BuildSequentialAnalysis(int pageIdxInPdf)
+    private C12PageAnalysis BuildSequentialAnalysis(int pageIdxInPdf)
     {
-        string[] models = { "A", "B", "C", "D" };
+        // As many letters as models (up to D), as generation gives student i model i % ModelsCount.
+        string[] models = new[] { "A", "B", "C", "D" }[..Math.Clamp(ModelsCount, 1, 4)];
         // Nessun pattern interno valido: la pagina/scheda viene classificata in ordine sequenziale.
         string modelResult = models[pageIdxInPdf % models.Length];
-        // Each PDF's pages cycle A, B, C, D by position: page index 5 gives 5 % 4 = 1, model B,
-        // which scores 0.99 while the other models score 0.01 and H scores 0; confidence is fixed
-        // at 100.
+        // Each PDF's pages cycle through the models by position: with four, page index 5 gives
+        // 5 % 4 = 1, model B, which scores 0.99 while the other models score 0.01 and H scores 0;
+        // confidence is fixed at 100.
         return new C12PageAnalysis
         {
             PageIndex = pageIdxInPdf,
