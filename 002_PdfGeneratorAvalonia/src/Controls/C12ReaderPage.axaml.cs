@@ -258,7 +258,6 @@ public partial class C12ReaderPage : UserControl
     private async Task RenderCurrentPageAsync()
     {
         if (_pages.Count == 0) return;
-        _pageSdBmp?.Dispose(); _pageAvBmp?.Dispose();
 
         var item = _pages[_pageIndex];
         var pdf = GetPdf(item.PdfPath);
@@ -280,6 +279,9 @@ public partial class C12ReaderPage : UserControl
             return (sd, av);
         });
 
+        // The old page is disposed only once replaced: until then the image shows it and the info
+        // panel, which Navigate refreshes while this render runs, reads its size.
+        _pageSdBmp?.Dispose(); _pageAvBmp?.Dispose();
         _pageSdBmp = sdBmp; _pageAvBmp = avBmp;
         PageImage.Source = _pageAvBmp;
         PageImage.Width = w * _viewZoom;
