@@ -248,9 +248,11 @@ public partial class MainWindow : Window
     private void SettingsCard_SettingsChanged(object? sender, EventArgs e)
     {
         // Settings are saved first so that _settings holds the new values. The model-detection
-        // flag is then copied from _settings, and the views are rebuilt from the new values.
+        // flag and the models count are then copied from _settings, and the views are rebuilt
+        // from the new values.
         SaveSettingsFromUi();
         ToolsPage.C12Reader.UseModelDetection = _settings.UseModelDetection;
+        ToolsPage.C12Reader.ModelsCount = _settings.ModelsCount;
         RefreshQuestionPagesInfo();
         RefreshSetupSummary();
         RefreshPreviewCanvas();
@@ -319,6 +321,33 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // Failures are only logged. The views may be left partly switched.
+            AppendLog(ex.Message, LogKind.Error);
+        }
+    }
+
+    /// <summary>
+    /// A finished scan job opens its PDF in the tool its action names, which is shown the way the
+    /// C12 to stamper request shows the stamper. The C12 reader opens the folder the scan was saved
+    /// in.
+    /// </summary>
+    private async void ScannerPage_ScanJobCompleted(ScanJobAction action, string pdfPath)
+    {
+        try
+        {
+            var idx = action switch { ScanJobAction.BubbleStamper => 0, ScanJobAction.PdfSorter => 1, _ => 3 };
+            NavList.SelectedIndex = 2;
+            ToolsPage.NavigateTo(idx);
+            _activeToolTab = idx;
+            UpdateToolTabStyles();
+            if (action == ScanJobAction.BubbleStamper)
+                ToolsPage.Stamper.OpenDocumentAtPage(pdfPath, 0);
+            else if (action == ScanJobAction.PdfSorter)
+                ToolsPage.Sorter.LoadPdfFromExternal(pdfPath);
+            else
+                await ToolsPage.C12Reader.LoadFolderFromExternalAsync(Path.GetDirectoryName(pdfPath) ?? pdfPath);
+        }
+        catch (Exception ex)
+        {
             AppendLog(ex.Message, LogKind.Error);
         }
     }
