@@ -7,6 +7,9 @@
  * and then calls RefreshDistribution, so that all counts and command states follow the new data.
  */
 using System.Collections.ObjectModel;
+using System.Text;
+using System.Windows;
+using Microsoft.Win32;
 using StudentExamStudio.Models;
 using StudentExamStudio.Services;
 
@@ -61,7 +64,7 @@ public sealed class AssignViewModel : ViewModelBase
         // StudentHallRow.
         RemoveStudentCmd = new RelayCommand(obj =>
         { if (obj is StudentHallRow sh) RemoveStudentFromHall(sh); }, (Func<object, bool>?)null);
-        ExportListCmd = new RelayCommand(() => { }, (Func<bool>?)null);
+        ExportListCmd = new RelayCommand(ExportList, (Func<bool>?)null);
     }
 
     // ── Public collections ────────────────────────────────────────────────────
@@ -403,6 +406,31 @@ public sealed class AssignViewModel : ViewModelBase
         _main.SaveState();
         _main.PublishExamPackages();
         RefreshDistribution();
+    }
+
+    /// <summary>
+    /// Writes the seating list as the page shows it (the hall rows under the current filters and
+    /// sort, each with its students in seat order) to a CSV file, as the results page exports.
+    /// </summary>
+    private void ExportList()
+    {
+        var dlg = new SaveFileDialog
+        {
+            Title = "Save seating list",
+            Filter = "CSV|*.csv",
+            FileName = $"Seating_{DateTime.Now:yyyyMMdd}"
+        };
+        if (dlg.ShowDialog() != true) return;
+        try
+        {
+            // Text that may hold commas (hall, name, stage, department) is quoted.
+            var rows = new List<string> { "Hall,No.,Student Name,Student No.,Gender,Stage,Department,Assigned" };
+            rows.AddRange(HallRows.SelectMany(h => h.Students.Select(s =>
+                $"\"{h.HallName}\",{s.Number},\"{s.FullName}\",{s.StudentNumber},{s.Gender},\"{s.StageName}\",\"{s.DepartmentName}\",{s.AssignedAtText}")));
+            File.WriteAllLines(dlg.FileName, rows, Encoding.UTF8);
+            _main.Dialogs.Show($"Exported {rows.Count - 1} students to:\n{dlg.FileName}", "Done", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex) { _main.Dialogs.Show("Error: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); }
     }
 
     /// <summary>
