@@ -18,35 +18,14 @@ public class MainWindowTests
 {
     private readonly string _root = TestSetup.NewFolder("window");
 
-    /// <summary>
-    /// Opens the window as App does after the licence check, on fresh settings.
-    /// </summary>
-    private static MainWindow Open(bool keepSettings = false)
-    {
-        var settings = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "PdfMerger", "settings.json");
-        if (File.Exists(settings) && !keepSettings) File.Delete(settings);
-        var window = new MainWindow();
-        window.Show();
-        return window;
-    }
+    private static MainWindow Open(bool keepSettings = false) => TestSetup.OpenMainWindow(keepSettings);
 
-    private static T Get<T>(Window window, string name) where T : Control => window.FindControl<T>(name)!;
+    private static T Get<T>(Window window, string name) where T : Control => TestSetup.Get<T>(window, name);
 
-    private static void Click(Window window, string name) => Get<Button>(window, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private static void Click(Window window, string name) => TestSetup.Click(Get<Button>(window, name));
 
     private static string Log(Window window) =>
         string.Concat(Get<SelectableTextBlock>(window, "LogTextBlock").Inlines!.OfType<Run>().Select(r => r.Text));
-
-    private static void WaitFor(Func<bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!done() && DateTime.UtcNow < deadline)
-        {
-            Dispatcher.UIThread.RunJobs();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
-    }
 
     /// <summary>
     /// Types the four paths of a job: two halls (2 and 1 students), 2 models of 2 pages.
@@ -87,7 +66,7 @@ public class MainWindowTests
         FillInputs(window, output);
 
         Click(window, "SetupGenerateButton");
-        WaitFor(() => Log(window).Contains("Done."));
+        TestSetup.WaitFor(() => Log(window).Contains("Done."));
 
         Assert.Equal(["001_HallA_generated.pdf", "002_HallB_generated.pdf"], Directory.GetFiles(output).Select(Path.GetFileName).Order());
         Assert.True(Get<Button>(window, "GenerateButton").IsEnabled);
@@ -147,7 +126,7 @@ public class MainWindowTests
             new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase }));
 
         var combo = Get<ComboBox>(window, "SavedExamComboBox");
-        WaitFor(() => combo.Items.Contains("[CMark] Second - Chemistry"));
+        TestSetup.WaitFor(() => combo.Items.Contains("[CMark] Second - Chemistry"));
         combo.SelectedItem = "[CMark] Second - Chemistry";
         Click(window, "LoadExamButton");
 

@@ -4,7 +4,10 @@
  */
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using PdfGeneratorAvalonia.Tests;
 using Xunit;
 
@@ -38,5 +41,35 @@ public static class TestSetup
         var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N")[..6]);
         Directory.CreateDirectory(path);
         return path;
+    }
+
+    /// <summary>
+    /// Opens the main window as App does after the licence check, on fresh settings unless kept.
+    /// </summary>
+    public static MainWindow OpenMainWindow(bool keepSettings = false)
+    {
+        var settings = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "PdfMerger", "settings.json");
+        if (File.Exists(settings) && !keepSettings) File.Delete(settings);
+        var window = new MainWindow();
+        window.Show();
+        return window;
+    }
+
+    public static T Get<T>(Control scope, string name) where T : Control => scope.FindControl<T>(name)!;
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>
+    /// Runs the UI thread's jobs until the condition holds, for at most 30 seconds.
+    /// </summary>
+    public static void WaitFor(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!done() && DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+        Assert.True(done());
     }
 }

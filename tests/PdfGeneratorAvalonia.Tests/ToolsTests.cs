@@ -22,24 +22,15 @@ namespace PdfGeneratorAvalonia.Tests;
 public class ToolsTests
 {
     private readonly string _root = TestSetup.NewFolder("tools");
-    // The settings folder, which also holds the alignment profile.
-    private readonly string _config = Directory.CreateDirectory(Path.GetDirectoryName(AlignmentProfileStore.ProfilePath)!).FullName;
 
-    /// <summary>
-    /// Opens the window as App does after the licence check; fresh settings unless kept.
-    /// </summary>
-    private MainWindow Open(bool keepSettings = false)
-    {
-        if (!keepSettings)
-            File.Delete(Path.Combine(_config, "settings.json"));
-        var window = new MainWindow();
-        window.Show();
-        return window;
-    }
+    // The settings folder, which also holds the alignment profile, exists before a test writes there.
+    public ToolsTests() => Directory.CreateDirectory(Path.GetDirectoryName(AlignmentProfileStore.ProfilePath)!);
+
+    private static MainWindow Open(bool keepSettings = false) => TestSetup.OpenMainWindow(keepSettings);
 
     private static ToolsPage Tools(Window window) => window.FindControl<ToolsPage>("ToolsPage")!;
 
-    private static T Get<T>(Control scope, string name) where T : Control => scope.FindControl<T>(name)!;
+    private static T Get<T>(Control scope, string name) where T : Control => TestSetup.Get<T>(scope, name);
 
     /// <summary>
     /// Shows the Tools view and picks a tool by its title tab.
@@ -64,7 +55,7 @@ public class ToolsTests
         b.Content as string == label || ToolTip.GetTip(b) as string == label ||
         b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label));
 
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private static void Click(Button button) => TestSetup.Click(button);
 
     /// <summary>
     /// Presses and releases the left button at a point of a control, or drags to a second point.
@@ -78,16 +69,6 @@ public class ToolsTests
         window.MouseMove(end, RawInputModifiers.LeftMouseButton);
         window.MouseUp(end, MouseButton.Left);
         Settle(window);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 1500 && !done(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Assert.True(done());
     }
 
     /// <summary>
@@ -144,7 +125,7 @@ public class ToolsTests
         var source = Get<WrapPanel>(sorter, "SourceWrapPanel");
         var sorted = Get<WrapPanel>(sorter, "SortedWrapPanel");
         sorter.LoadPdfFromExternal(Pdfs.Write(Path.Combine(_root, "scan.pdf"), 200, 210, 220));
-        await Until(() => source.Children.Count == 3);
+        TestSetup.WaitFor(() => source.Children.Count == 3);
 
         // Page 3, then page 1, then page 2 taken out again.
         Mouse(window, source.Children[2], new Point(20, 20));
@@ -161,7 +142,7 @@ public class ToolsTests
         Click(Labelled(sorter, "Save"));
 
         var output = Path.Combine(_root, "scan_sorted.pdf");
-        await Until(() => Get<TextBlock>(sorter, "StatusSelectedText").Text!.Contains("scan_sorted.pdf"));
+        TestSetup.WaitFor(() => Get<TextBlock>(sorter, "StatusSelectedText").Text!.Contains("scan_sorted.pdf"));
         Assert.Equal([220, 200], Pdfs.PageWidths(output));
     }
 
@@ -217,7 +198,7 @@ public class ToolsTests
         // Opened from the checker, the stamper saves over the original.
         Mouse(window, Get<Canvas>(Tools(window).Stamper, "StampCanvas"), At150(300, 200));
         Click(Labelled(Tools(window).Stamper, "Save"));
-        await Until(() => IsDark(Pixel(blank, 300, 200)));
+        TestSetup.WaitFor(() => IsDark(Pixel(blank, 300, 200)));
     }
 
     [AvaloniaFact]
@@ -275,7 +256,7 @@ public class ToolsTests
 
         completed(ScanJobAction.PdfSorter, scan);
         Assert.True(tools.Sorter.IsVisible);
-        await Until(() => Get<TextBlock>(tools.Sorter, "SourceCountBadge").Text == "2");
+        TestSetup.WaitFor(() => Get<TextBlock>(tools.Sorter, "SourceCountBadge").Text == "2");
 
         completed(ScanJobAction.BubbleStamper, scan);
         Assert.True(tools.Stamper.IsVisible);
@@ -283,6 +264,6 @@ public class ToolsTests
 
         completed(ScanJobAction.C12Reader, scan);
         Assert.True(tools.C12Reader.IsVisible);
-        await Until(() => Get<TextBlock>(tools.C12Reader, "TotalPagesStatusText").Text == "Total Pages: 2");
+        TestSetup.WaitFor(() => Get<TextBlock>(tools.C12Reader, "TotalPagesStatusText").Text == "Total Pages: 2");
     }
 }
