@@ -297,16 +297,11 @@ public static class OmrAutoScanService
     }
 
     /// <summary>
-    /// Walks every question from 1 to the exam's question count: a missing or '-' answer is blank,
-    /// anything else is compared without case to the key for the chosen form. Blanks count against
-    /// the percentage because it divides by all questions. The packet matched by student id only
-    /// supplies the packet id, the exam code and a fallback stored form.
+    /// Scores answers by question number against the key of a form, as BuildCorrection does; the
+    /// review page regrades a corrected answer with it.
     /// </summary>
-    private static Correction BuildCorrection(AppState state, Exam exam, Student student, IReadOnlyList<OmrQuestionScan> answers, string? formVersion, string qrText, string formSourceNote)
+    public static (int Correct, int Wrong, int Blank, int Percentage) Score(Exam exam, string? formVersion, IReadOnlyDictionary<int, string> answerMap)
     {
-        // Keys are unique because ReadAnswers numbers questions one after another; a repeated
-        // number would make ToDictionary throw.
-        var answerMap = answers.ToDictionary(x => x.QuestionNumber, x => x.DetectedAnswer);
         var totalQuestions = GetQuestionCount(exam);
         var correct = 0;
         var wrong = 0;
@@ -336,6 +331,21 @@ public static class OmrAutoScanService
         // stores 85. GetQuestionCount returns at least 1, so the zero branch only keeps the
         // division defined.
         var percentage = totalQuestions > 0 ? (int)Math.Round((double)correct * 100 / totalQuestions) : 0;
+        return (correct, wrong, blank, percentage);
+    }
+
+    /// <summary>
+    /// Walks every question from 1 to the exam's question count: a missing or '-' answer is blank,
+    /// anything else is compared without case to the key for the chosen form. Blanks count against
+    /// the percentage because it divides by all questions. The packet matched by student id only
+    /// supplies the packet id, the exam code and a fallback stored form.
+    /// </summary>
+    private static Correction BuildCorrection(AppState state, Exam exam, Student student, IReadOnlyList<OmrQuestionScan> answers, string? formVersion, string qrText, string formSourceNote)
+    {
+        // Keys are unique because ReadAnswers numbers questions one after another; a repeated
+        // number would make ToDictionary throw.
+        var answerMap = answers.ToDictionary(x => x.QuestionNumber, x => x.DetectedAnswer);
+        var (correct, wrong, blank, percentage) = Score(exam, formVersion, answerMap);
         var packet = exam.Packets.FirstOrDefault(x => string.Equals(x.StudentId, student.Id, StringComparison.OrdinalIgnoreCase));
 
         // Answers and ScanDetails are both sorted by question number and copy every diagnostic

@@ -173,27 +173,12 @@ public sealed class OmrReviewViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Counts every question of the form as the scanner's grading does: "-" or no answer is blank,
-    /// otherwise the answer is compared without case to the form's key. Blanks count against the
-    /// percentage, which rounds like the scanner's.
+    /// Grades the corrected answers against the form's key exactly as the scanner does.
     /// </summary>
     private static void Regrade(Exam exam, Correction correction)
     {
-        var key = ExamFormService.GetQuestions(exam, correction.FormVersion);
-        var answers = correction.Answers.ToDictionary(x => x.QuestionNumber, x => x.Answer);
-        int correct = 0, wrong = 0, blank = 0;
-        foreach (var question in key)
-        {
-            var detected = answers.TryGetValue(question.Number, out var value) ? value : "-";
-            if (string.Equals(detected, "-", StringComparison.OrdinalIgnoreCase)) blank++;
-            else if (string.Equals(detected, question.CorrectOption, StringComparison.OrdinalIgnoreCase)) correct++;
-            else wrong++;
-        }
-
-        correction.CorrectCount = correct;
-        correction.WrongCount = wrong;
-        correction.BlankCount = blank;
-        correction.Percentage = key.Count > 0 ? (int)Math.Round((double)correct * 100 / key.Count) : 0;
+        (correction.CorrectCount, correction.WrongCount, correction.BlankCount, correction.Percentage) =
+            OmrAutoScanService.Score(exam, correction.FormVersion, correction.Answers.ToDictionary(x => x.QuestionNumber, x => x.Answer));
     }
 
     /// <summary>
