@@ -111,6 +111,35 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void A_reduced_hall_selection_survives_a_restart_and_a_profile_from_another_folder()
+    {
+        bool[] Checks(Window window) =>
+            Get<WrapPanel>(window, "HallsMatrixPanel").Children.OfType<CheckBox>().Select(c => c.IsChecked == true).ToArray();
+        var first = Open();
+        FillInputs(first, Path.Combine(_root, "out"));
+        Get<WrapPanel>(first, "HallsMatrixPanel").Children.OfType<CheckBox>().Last().IsChecked = false;
+        Get<TextBox>(first, "StageTextBox").Text = "Final";
+        Get<TextBox>(first, "ExamNameTextBox").Text = "Physics";
+        Click(first, "SaveExamButton");
+        first.Close();
+
+        var second = Open(keepSettings: true);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal([true, false], Checks(second));
+
+        var other = Directory.CreateDirectory(Path.Combine(_root, "other")).FullName;
+        Pdfs.Write(Path.Combine(other, "HallX.pdf"), 330);
+        Get<InputCard>(second, "BubblesFolderCard").Path = other;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal([true], Checks(second));
+        var combo = Get<ComboBox>(second, "SavedExamComboBox");
+        combo.SelectedIndex = combo.Items.Cast<string>().ToList().IndexOf("Final - Physics");
+        Click(second, "LoadExamButton");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal([true, false], Checks(second));
+    }
+
+    [AvaloniaFact]
     public void A_published_exam_package_shows_up_as_a_CMark_profile_and_loads()
     {
         var window = Open();

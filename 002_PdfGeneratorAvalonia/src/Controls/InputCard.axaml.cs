@@ -1,7 +1,7 @@
 /*
  * Shows a titled input row whose text box holds a file or folder path and whose status label
  * reports whether that path exists on disk. Every change to the box's text, whether typed, browsed
- * or assigned through Path, runs the same TextChanged handler. That handler refreshes the status
+ * or assigned through Path, runs the same Text property handler. That handler refreshes the status
  * and raises PathChanged. DialogType picks both the picker the Browse button opens and whether the
  * status check looks for a file or a directory.
  */
@@ -28,8 +28,11 @@ public partial class InputCard : UserControl
     {
         InitializeComponent();
 
-        PathTextBox.TextChanged += (_, _) =>
+        // The Text property's change is followed at once; TextChanged is raised later, on the
+        // dispatcher, after a loading caller has cleared its guard.
+        PathTextBox.PropertyChanged += (_, e) =>
         {
+            if (e.Property != TextBox.TextProperty) return;
             UpdateStatus();
             PathChanged?.Invoke(this, EventArgs.Empty);
         };
