@@ -896,7 +896,8 @@ public sealed class ExamsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Restores the same defaults as the field initializers and closes the drawer. Clearing
+    /// Restores the field defaults, with the term, duration and question count taken from the
+    /// exam defaults in Settings, and closes the drawer. Clearing
     /// SelectedExam runs its setter, which empties Questions and the question editor. Setting
     /// FCollege to null rebuilds the academic lists without a filter.
     /// </summary>
@@ -904,9 +905,9 @@ public sealed class ExamsViewModel : ViewModelBase
     {
         _editingId = null!; IsEditing = false; IsDrawerOpen = false;
         FTitle = FTeacher = string.Empty; FDate = DateTime.Today;
-        FTerm = "First Term"; FSide = "Final"; FAudience = "All Active";
+        FTerm = _main.State.Settings.DefaultExamTerm; FSide = "Final"; FAudience = "All Active";
         FQuestionForm = "A";
-        FDuration = 60; FDurationUnit = "Minutes"; FQuestionCount = 20; FSubject = null; FCollege = null; FDepartment = null; FStage = null;
+        FDuration = _main.State.Settings.DefaultExamDuration; FDurationUnit = "Minutes"; FQuestionCount = _main.State.Settings.DefaultQuestionCount; FSubject = null; FCollege = null; FDepartment = null; FStage = null;
         FormTitle = "Create New Exam";
         SelectedExam = null;
         IsQuestionDrawerOpen = false;
