@@ -24,6 +24,8 @@ public class StorageTests
             ScanDetails = { new QuestionScanDetail { QuestionNumber = 8, DetectedAnswer = "-", BestScore = float.PositiveInfinity } }
         });
         state.Settings.Scanner.Dpi = 600;
+        // A code is optional.
+        state.Departments[0].Code = "";
 
         var storage = new AppStorage();
         storage.Save(state);
@@ -38,7 +40,19 @@ public class StorageTests
         Assert.Equal(["A", "B", "C"], loaded.Exams[0].Packets.Select(p => p.FormVersion));
         Assert.Equal(float.PositiveInfinity, loaded.Corrections.Single().ScanDetails.Single().BestScore);
         Assert.Equal(600, loaded.Settings.Scanner.Dpi);
+        Assert.Equal("", loaded.Departments[0].Code);
         Assert.Null(storage.LastLoadNotice);
+    }
+
+    [Fact]
+    public void AnUnreadableStateFileDoesNotStopTheStart()
+    {
+        var root = TestSetup.NewFolder("damaged");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(root, "data")).FullName, "app-state.json"), "{");
+
+        var storage = new AppStorage(root);
+        Assert.Contains("Could not read data", storage.LastLoadNotice);
+        Assert.Empty(new AppStorage(root).Load().Students);
     }
 
     [Fact]

@@ -62,12 +62,22 @@ public sealed class AppStorage
         var sourcePath = Path.Combine(DataDirectory, "app-state.json");
         var backupPath = Path.Combine(BackupDirectory, "app-state.last-good.json");
         // Prefers the primary JSON file, then the last-good copy, then a default state, so the
-        // first database save always has some state.
-        var state = File.Exists(sourcePath)
-            ? DeserializeState(sourcePath)
-            : File.Exists(backupPath)
-                ? DeserializeState(backupPath)
-                : AppState.CreateDefault();
+        // first database save always has some state; a file that cannot be read also gives the
+        // default state, and is still renamed below so the next start does not fail on it again.
+        AppState state;
+        try
+        {
+            state = File.Exists(sourcePath)
+                ? DeserializeState(sourcePath)
+                : File.Exists(backupPath)
+                    ? DeserializeState(backupPath)
+                    : AppState.CreateDefault();
+        }
+        catch (Exception ex)
+        {
+            LastLoadNotice = $"Could not read data. A new database was created.\nError: {ex.Message}";
+            state = AppState.CreateDefault();
+        }
         _database.Save(state);
         // Renaming keeps the imported file on disk but moves it off the path that this migration
         // and MigrateLegacyData check.
@@ -242,7 +252,7 @@ internal static class AtomicFile
         try
         {
             File.WriteAllText(temporary, content, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-            using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.Read, FileShare.None))
+            using (var stream = new FileStream(temporary, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 stream.Flush(flushToDisk: true);
             // File.Replace needs an existing target, so a first write moves the temporary file
             // into place instead.

@@ -902,7 +902,7 @@ public static class CorrectedScanPdfService
 
         // Legend items sit in equal cells to the right of the title.
         var itemW = 154f * scale;
-        var legendWidth = 870f * scale;
+        var legendWidth = 92f * scale + itemW * 6;
         var height = 44f * scale;
         var x = Math.Max(16f * scale, source.Width - legendWidth - 22f * scale);
         var y = source.Height - height - 20f * scale;

@@ -283,8 +283,8 @@ public sealed class ScannerService : System.IDisposable
     }
 
     /// <summary>
-    /// Pages of the scan in progress; filled by OnDataTransferred, emptied by OnTransferReady,
-    /// OnSourceDisabled and CleanupSession.
+    /// Pages of the scan in progress; filled by OnDataTransferred, emptied by OnSourceDisabled and
+    /// CleanupSession.
     /// </summary>
     private readonly List<Bitmap> _batch = new();
 
@@ -335,6 +335,8 @@ public sealed class ScannerService : System.IDisposable
         // after transfer; with it off, neither happens.
         if (cfg?.DetectBlankPages ?? true)
             Try(() => _source.Capabilities.ICapAutoDiscardBlankPages.SetValue(BlankPage.Auto));
+        else
+            Try(() => _source.Capabilities.ICapAutoDiscardBlankPages.SetValue(BlankPage.Disable));
         if (cfg?.DoubleFeedDetection ?? true)
             Try(() => _source.Capabilities.CapDoubleFeedDetection.SetValue(DoubleFeedDetection.Ultrasonic));
         // Zero leaves the driver's own brightness and contrast untouched; other values are sent as
@@ -364,11 +366,11 @@ public sealed class ScannerService : System.IDisposable
     }
 
     /// <summary>
-    /// A new transfer sequence starts an empty batch.
+    /// Raised before every page of a stack, so the batch is left alone here; it is emptied when the
+    /// stack completes.
     /// </summary>
     private void OnTransferReady(object? sender, TransferReadyEventArgs e)
     {
-        _batch.Clear();
         Log?.Invoke("Scanner is ready; feeding pages...");
     }
 
@@ -394,7 +396,11 @@ public sealed class ScannerService : System.IDisposable
                 return;
             }
 
-            var bitmap = new Bitmap(stream);
+            // GDI+ reads a stream-backed bitmap lazily, so the page is copied, with its resolution,
+            // off the stream before the stream is disposed.
+            using var decoded = new Bitmap(stream);
+            var bitmap = new Bitmap(decoded);
+            bitmap.SetResolution(decoded.HorizontalResolution, decoded.VerticalResolution);
             // A page judged blank is disposed here and never enters the batch.
             if ((HardwareSettings?.DetectBlankPages ?? true) && IsBlankPage(bitmap))
             {
@@ -469,6 +475,7 @@ public sealed class ScannerService : System.IDisposable
             // connection.
             if (result != ReturnCode.Success)
             {
+                CleanupSession();
                 IsConnected = false;
                 Log?.Invoke($"Could not re-arm scanner source: {result}.");
                 ConnectionLost?.Invoke();

@@ -297,8 +297,9 @@ CREATE INDEX IF NOT EXISTS ix_assignments_hall ON hall_assignments(hall_id);".Re
             // For colleges this builds "INSERT INTO colleges(id, name, code, payload) VALUES($p0,
             // $p1, $p2, $payload);".
             command.CommandText = $"INSERT INTO {table}({string.Join(", ", names)}, payload) VALUES({parameters}, $payload);";
+            // A blank reference id is stored as NULL (no reference); other blank text stays blank.
             for (int i = 0; i < values.Length; i++)
-                command.Parameters.AddWithValue($"$p{i}", values[i] is string s && string.IsNullOrWhiteSpace(s) ? DBNull.Value : values[i] ?? DBNull.Value);
+                command.Parameters.AddWithValue($"$p{i}", values[i] is string s && string.IsNullOrWhiteSpace(s) && names[i].EndsWith("_id") ? DBNull.Value : values[i] ?? DBNull.Value);
             command.Parameters.AddWithValue("$payload", JsonSerializer.Serialize(item, JsonOptions));
             command.ExecuteNonQuery();
         }

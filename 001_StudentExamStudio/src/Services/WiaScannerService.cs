@@ -78,6 +78,8 @@ public static class WiaScannerService
                         byte[] bytes = (byte[])((dynamic)imageObject).FileData.BinaryData;
                         int added = AddImageFrames(bytes, pages);
                         log?.Invoke($"  WIA BMP fallback: received {added} page(s), total {pages.Count}");
+                        // The rest of the stack is transferred in the format that worked.
+                        transferFormat = WiaFormatBmp;
                         continue;
                     }
                     catch

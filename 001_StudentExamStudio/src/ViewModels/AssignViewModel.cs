@@ -178,10 +178,12 @@ public sealed class AssignViewModel : ViewModelBase
     // ── Pagination ────────────────────────────────────────────────────────────
     public int CurrentPage => _currentPage;
     /// <summary>
-    /// Counts pages from the full unassigned list, with at least one page: 23 students gives
-    /// ceil(2.3) = 3 pages, and 0 students gives 1 page.
+    /// Counts pages from the unassigned list under the unassigned search, as BuildPage filters it,
+    /// with at least one page: 23 students gives ceil(2.3) = 3 pages, and 0 students gives 1 page.
     /// </summary>
-    public int TotalPages => Math.Max(1, (int)Math.Ceiling(_allUnassigned.Count / (double)PageSize));
+    public int TotalPages => Math.Max(1, (int)Math.Ceiling(_allUnassigned.Count(s => string.IsNullOrWhiteSpace(_unassignedSearch) ||
+        s.FullName.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase) ||
+        s.StudentNumber.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase)) / (double)PageSize));
     public string PageDisplay => $"{_currentPage} / {TotalPages}";
     public int UnassignedCount => _allUnassigned.Count;
 
@@ -235,7 +237,7 @@ public sealed class AssignViewModel : ViewModelBase
         {
             "By Capacity" => halls.OrderByDescending(h => h.Capacity).ToList(),
             "By Fill %"   => halls.OrderByDescending(h =>
-                _main.State.HallAssignments.Count(a => a.HallId == h.Id)).ToList(),
+                _main.State.HallAssignments.Count(a => a.HallId == h.Id) / (double)h.Capacity).ToList(),
             _             => halls.OrderBy(h => h.Name).ToList()
         };
 
@@ -352,7 +354,8 @@ public sealed class AssignViewModel : ViewModelBase
         {
             // Once every hall is full, the remaining students are left unassigned. For example,
             // halls A (capacity 2) and B (capacity 3) with 6 students give students 1–2 to A, 3–5
-            // to B, and leave student 6 unassigned.
+            // to B, and leave student 6 unassigned. A hall of capacity 0 takes nobody.
+            while (hallIdx < halls.Count && halls[hallIdx].Capacity <= 0) hallIdx++;
             if (hallIdx >= halls.Count) break;
             var hall = halls[hallIdx];
             _main.State.HallAssignments.Add(new HallAssignment
@@ -423,10 +426,12 @@ public sealed class AssignViewModel : ViewModelBase
         if (dlg.ShowDialog() != true) return;
         try
         {
-            // Text that may hold commas (hall, name, stage, department) is quoted.
+            // Text that may hold commas or quotes (hall, name, number, stage, department) is quoted,
+            // with quote marks doubled.
+            static string Csv(string value) => $"\"{value.Replace("\"", "\"\"")}\"";
             var rows = new List<string> { "Hall,No.,Student Name,Student No.,Gender,Stage,Department,Assigned" };
             rows.AddRange(HallRows.SelectMany(h => h.Students.Select(s =>
-                $"\"{h.HallName}\",{s.Number},\"{s.FullName}\",{s.StudentNumber},{s.Gender},\"{s.StageName}\",\"{s.DepartmentName}\",{s.AssignedAtText}")));
+                $"{Csv(h.HallName)},{s.Number},{Csv(s.FullName)},{Csv(s.StudentNumber)},{s.Gender},{Csv(s.StageName)},{Csv(s.DepartmentName)},{s.AssignedAtText}")));
             File.WriteAllLines(dlg.FileName, rows, Encoding.UTF8);
             _main.Dialogs.Show($"Exported {rows.Count - 1} students to:\n{dlg.FileName}", "Done", MessageBoxButton.OK, MessageBoxImage.Information);
         }

@@ -33,10 +33,10 @@ public sealed class ScannedStudentRow : ViewModelBase
     public int CorrectCount { get => _correctCount; set => SetProperty(ref _correctCount, value); }
     public int WrongCount { get => _wrongCount; set => SetProperty(ref _wrongCount, value); }
     /// <summary>
-    /// BadgeText is computed from BlankCount, so this setter also raises a change for it; without
-    /// that, a bound badge would keep showing the old blank count.
+    /// BadgeText and StatusText are computed from BlankCount, so this setter also raises a change
+    /// for them; without that, a bound badge or status would keep showing the old value.
     /// </summary>
-    public int BlankCount { get => _blankCount; set { SetProperty(ref _blankCount, value); OnPropertyChanged(nameof(BadgeText)); } }
+    public int BlankCount { get => _blankCount; set { SetProperty(ref _blankCount, value); OnPropertyChanged(nameof(BadgeText)); OnPropertyChanged(nameof(StatusText)); } }
     public int Percentage { get => _percentage; set => SetProperty(ref _percentage, value); }
     public Correction Correction { get => _correction; set => SetProperty(ref _correction, value); }
     public string BadgeText => BlankCount.ToString();

@@ -634,7 +634,7 @@ public sealed class ExamsViewModel : ViewModelBase
         OpenFileDialog dlg = new()
         {
             Title = "Import exam questions from Excel",
-            Filter = "Excel Workbook|*.xlsx;*.xlsm;*.xls",
+            Filter = "Excel Workbook|*.xlsx;*.xlsm",
             InitialDirectory = Directory.Exists(AppDomain.CurrentDomain.BaseDirectory) ? AppDomain.CurrentDomain.BaseDirectory : Environment.CurrentDirectory,
             FileName = File.Exists(templatePath) ? Path.GetFileName(templatePath) : string.Empty
         };
@@ -691,7 +691,7 @@ public sealed class ExamsViewModel : ViewModelBase
             PublishToCFlow(SelectedExam);
             LoadSelectedExamQuestions();
             OnPropertyChanged(nameof(CurrentQuestionCount));
-            _main.Dialogs.Show($"Imported {imported.Questions.Count} questions from Excel.", "Import completed", MessageBoxButton.OK, MessageBoxImage.Information);
+            _main.Dialogs.Show($"Imported {SelectedExam.Questions.Count} questions from Excel.", "Import completed", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {

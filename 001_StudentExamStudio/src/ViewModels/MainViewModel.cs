@@ -164,13 +164,14 @@ public sealed class MainViewModel : ViewModelBase
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var exam = _state.Exams[index];
+                var position = index + 1;
                 // Progress is created on the calling thread and reports through its context; the
                 // token check drops reports from superseded runs, and index 1 of 5 exams shows
-                // "(2/5)".
+                // "(2/5)", also for a report that arrives after the loop has moved on.
                 var progress = new Progress<ExamPublishProgress>(value =>
                 {
                     if (_packagePublishCts?.Token != cancellationToken) return;
-                    StatusMessage = $"Publishing {exam.Title}: {value.Stage} ({index + 1}/{_state.Exams.Count})";
+                    StatusMessage = $"Publishing {exam.Title}: {value.Stage} ({position}/{_state.Exams.Count})";
                 });
 
                 // A failed exam is counted rather than thrown; the summary shows only the first
@@ -192,6 +193,10 @@ public sealed class MainViewModel : ViewModelBase
             // leaving the status line to the new run.
             if (_packagePublishCts?.Token == cancellationToken)
                 StatusMessage = "CFlow package update cancelled.";
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"CFlow package update failed: {ex.Message}";
         }
     }
 

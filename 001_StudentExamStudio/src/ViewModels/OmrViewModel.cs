@@ -501,6 +501,7 @@ public sealed class OmrViewModel : ViewModelBase
 
         _scannerInboxWatcher?.Dispose();
         _scannerInboxWatcher = null;
+        _scannerInboxPollTimer?.Stop();
 
         // Subfolders are included, and name, size and write changes are all watched. A single file
         // can therefore raise several events while it is being written; the queued set absorbs the
@@ -618,13 +619,20 @@ public sealed class OmrViewModel : ViewModelBase
 
             // The signature is read after processing, so it reflects the file's final state. A
             // file deleted in the meantime gives null and nothing is recorded. If decoding throws,
-            // this step is never reached, so the poll queues the file again.
+            // the catch below logs it and records the file too, so it is retried only once it
+            // changes.
             lock (_scannerInboxQueued)
             {
                 var signature = GetScannerInboxFileSignature(path);
                 if (signature is not null)
                     _scannerInboxProcessed[path] = signature;
             }
+        }
+        catch (Exception ex)
+        {
+            AddLog($"Scanner job file could not be read: {Path.GetFileName(path)}: {ex.Message}");
+            lock (_scannerInboxQueued)
+                if (GetScannerInboxFileSignature(path) is { } signature) _scannerInboxProcessed[path] = signature;
         }
         finally
         {
@@ -985,6 +993,8 @@ public sealed class OmrViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
+            // The pages are owned here on the failure path too.
+            foreach (var page in pages) page.Dispose();
             AddLog($"Scanned page processing failed: {ex.Message}");
             _main.Dialogs.Show(
                 $"Scanned page processing failed:\n{ex.Message}",

@@ -135,8 +135,8 @@ public sealed class ResultsViewModel : ViewModelBase
     void ApplyFilter()
     {
         var q = _results.AsEnumerable();
-        // Compares exam titles, so a chosen exam matches rows whose ExamTitle equals its Title.
-        if (FilterExam != null && !string.IsNullOrEmpty(FilterExam.Id)) q = q.Where(r => r.ExamTitle == FilterExam.Title);
+        // Compares exam ids, so two exams with the same title stay apart.
+        if (FilterExam != null && !string.IsNullOrEmpty(FilterExam.Id)) q = q.Where(r => r.ExamId == FilterExam.Id);
         // The name match ignores case, but string.Contains without a comparison argument matches
         // the number ordinally and with case.
         if (!string.IsNullOrWhiteSpace(SearchText))
@@ -180,10 +180,11 @@ public sealed class ResultsViewModel : ViewModelBase
         {
             // The header lists eleven columns in the same order as the interpolated line below.
             var rows = new List<string> { "Student Name,Student No.,Exam,Correct,Wrong,Blank,Total,Score%,Status,Grade,Date" };
-            // Only the name and exam title are wrapped in quotes, so commas in them stay inside
-            // one CSV field.
+            // The name, number and exam title are quoted, with quote marks doubled, so commas and
+            // quotes in them stay inside one CSV field.
+            static string Csv(string value) => $"\"{value.Replace("\"", "\"\"")}\"";
             rows.AddRange(FilteredResults.Select(r =>
-                $"\"{r.StudentName}\",{r.StudentNumber},\"{r.ExamTitle}\",{r.Correct},{r.Wrong},{r.Blank},{r.Total},{r.Percentage},{r.Status},{r.Grade},{r.UpdatedAt:yyyy/MM/dd}"));
+                $"{Csv(r.StudentName)},{Csv(r.StudentNumber)},{Csv(r.ExamTitle)},{r.Correct},{r.Wrong},{r.Blank},{r.Total},{r.Percentage},{r.Status},{r.Grade},{r.UpdatedAt:yyyy/MM/dd}"));
             File.WriteAllLines(dlg.FileName, rows, Encoding.UTF8);
             // Any failure to write is caught below and shown as an error dialog instead of being
             // thrown.

@@ -260,9 +260,9 @@ namespace StudentExamStudio.ViewModels
         {
             if (SelectedSubject == null || SelectedStudent == null) return;
             string normalized = NormalizeType(type);
-            // Only the first matching record is updated and no second record is added. Subject and
-            // student are both compared case-insensitively here.
-            var existing = _main.State.SubjectRetakes.FirstOrDefault(x =>
+            // Only the last matching record, the one RefreshStudents shows, is updated and no
+            // second record is added. Subject and student are both compared case-insensitively here.
+            var existing = _main.State.SubjectRetakes.LastOrDefault(x =>
                 string.Equals(x.SubjectId, SelectedSubject.Id, StringComparison.OrdinalIgnoreCase) &&
                 string.Equals(x.StudentId, SelectedStudent.StudentId, StringComparison.OrdinalIgnoreCase));
             if (existing == null)

@@ -98,8 +98,9 @@ namespace StudentExamStudio.ViewModels
                 if (_isAmbiguous == value) return;
                 _isAmbiguous = value;
                 // DetectedDisplayText is not re-announced because that text does not look at
-                // ambiguity.
+                // ambiguity; IsCorrect does.
                 OnPropertyChanged(nameof(IsAmbiguous));
+                OnPropertyChanged(nameof(IsCorrect));
                 OnPropertyChanged(nameof(StateKind));
                 OnPropertyChanged(nameof(StateText));
                 OnPropertyChanged(nameof(StateForeground));

@@ -265,8 +265,9 @@ public sealed class ScannerSettingsViewModel : ViewModelBase
         try
         {
             // A separate, short-lived service built from the current on-screen values, not the
-            // saved ones, so unsaved choices can be tested without saving.
-            var svc = new ScannerService { HardwareSettings = BuildHardwareSettings() };
+            // saved ones, so unsaved choices can be tested without saving; it is disposed on every
+            // path.
+            using var svc = new ScannerService { HardwareSettings = BuildHardwareSettings() };
             // Log messages are sent through the dispatcher so ConnectionStatus is updated on the
             // UI thread, whichever thread raises the event.
             svc.Log += msg => Application.Current.Dispatcher.Invoke(() => ConnectionStatus = msg);

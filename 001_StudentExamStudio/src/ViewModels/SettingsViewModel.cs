@@ -1036,9 +1036,11 @@ public sealed class SettingsViewModel : ViewModelBase
             ? _main.State.Departments
             : _main.State.Departments.Where(d => d.CollegeId == _subjectCollege.Id);
         SubjectDepartments = new ObservableCollection<Department>(list.OrderBy(d => d.Name));
-        // Assigning through the property continues the cascade to stages and subjects whenever the
-        // first department differs from the current one.
-        SubjectDepartment = SubjectDepartments.FirstOrDefault();
+        // As in ReloadAcademicData, the field is set directly and the change raised by hand, so
+        // the stages are rebuilt even when the first department is the same object as before.
+        _subjectDepartment = SubjectDepartments.FirstOrDefault();
+        OnPropertyChanged(nameof(SubjectDepartment));
+        RefreshSubjectStages();
     }
 
     private void RefreshSubjectStages()

@@ -518,8 +518,9 @@ namespace StudentExamStudio.ViewModels
             OnPropertyChanged(nameof(FilterStatus));
             _filterDepartment = AllDepartments;
             OnPropertyChanged(nameof(FilterDepartment));
-            // The stage filter is reset indirectly. With the department back at All, the rebuilt
-            // list keeps the old stage if it still exists.
+            // The stage filter goes back to All too, before the list is rebuilt for All
+            // departments.
+            _filterStage = AllStages;
             RebuildFilterStageOptions();
             ApplyFilter();
         }
@@ -654,6 +655,13 @@ namespace StudentExamStudio.ViewModels
                 // If the record was removed from the state meanwhile, nothing is saved and the
                 // drawer stays open.
                 if (target == null) return;
+                // An edited number may not be one that another student already has.
+                if (state.Students.Any(s => s.Id != _editingId && s.StudentNumber == FStudentNumber.Trim()))
+                {
+                    _main.Dialogs.Show("This student number is already used by another student.", "Validation",
+                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
                 MapForm(target);
             }
             else
@@ -840,7 +848,7 @@ namespace StudentExamStudio.ViewModels
             var dlg = new OpenFileDialog
             {
                 Title = "Import students from Excel",
-                Filter = "Excel Workbook|*.xlsx;*.xlsm;*.xls"
+                Filter = "Excel Workbook|*.xlsx;*.xlsm"
             };
             // ShowDialog returns a nullable bool, so cancelling leaves ImportFilePath as it was.
             if (dlg.ShowDialog() == true)
