@@ -2,6 +2,7 @@
  * Generation and printing through PrintJobService as the main window runs them, and model
  * detection on answer sheets through the alignment profile.
  */
+using System.Text.Json.Nodes;
 using PdfGeneratorAvalonia.Services;
 using Xunit;
 
@@ -68,6 +69,32 @@ public class GenerationTests
     }
 
     [Fact]
+    public async Task A_sheet_of_a_model_past_the_models_count_stops_the_print_run_and_its_workers()
+    {
+        var options = Options(TestSetup.NewFolder("past"), print: true);
+        Pdfs.WriteSheets(Path.Combine(options.BubblesFolder, "HallA.pdf"), 'A', 'C');
+        options.UseModelDetection = true;
+        Directory.CreateDirectory(Path.GetDirectoryName(AlignmentProfileStore.ProfilePath)!);
+        File.WriteAllText(AlignmentProfileStore.ProfilePath, Pdfs.AlignmentJson());
+
+        var failed = await Assert.ThrowsAnyAsync<Exception>(() => new PrintJobService(new PdfMergerService()).RunAsync(options, ["CupsPdf"]));
+
+        Assert.Contains("model 'C' at student 2", failed.Message);
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (PrintWorkers() > 0 && DateTime.UtcNow < deadline) await Task.Delay(50);
+        Assert.Equal(0, PrintWorkers());
+    }
+
+    /// <summary>
+    /// The print worker threads of this process, by the names Linux lists them under.
+    /// </summary>
+    private static int PrintWorkers() => Directory.GetDirectories("/proc/self/task").Count(task =>
+    {
+        try { return File.ReadAllText(Path.Combine(task, "comm")).StartsWith("PrintWorker"); }
+        catch (IOException) { return false; }
+    });
+
+    [Fact]
     public void Detection_reads_the_filled_circle_of_each_sheet_and_needs_a_profile()
     {
         var sheets = Pdfs.WriteSheets(Path.Combine(TestSetup.NewFolder("detect"), "hall.pdf"), 'C', 'A', 'D', 'B');
@@ -82,5 +109,23 @@ public class GenerationTests
 
         Assert.Equal(["C", "A", "D", "B"], result.Models);
         Assert.Empty(result.UnresolvedPages);
+    }
+
+    [Fact]
+    public void Detection_leaves_a_sheet_with_no_circle_filled_unresolved_and_pairs_boxes_of_one_name_in_order()
+    {
+        // The second sheet has only the printed outlines of the circles.
+        var sheets = Pdfs.WriteSheets(Path.Combine(TestSetup.NewFolder("detect"), "hall.pdf"), 'B', 'H');
+        Directory.CreateDirectory(Path.GetDirectoryName(AlignmentProfileStore.ProfilePath)!);
+        // Boxes without labels, the first one where the sheets have no square.
+        var profile = JsonNode.Parse(Pdfs.AlignmentJson())!;
+        foreach (var box in profile["alignmentBoxes"]!.AsArray()) box!["label"] = "";
+        profile["alignmentBoxes"]![0]!["y"] = 600;
+        File.WriteAllText(AlignmentProfileStore.ProfilePath, profile.ToJsonString());
+
+        var result = StudentModelDetectionService.DetectModels(sheets);
+
+        Assert.Equal(["B", "H"], result.Models);
+        Assert.Equal([1], result.UnresolvedPages);
     }
 }

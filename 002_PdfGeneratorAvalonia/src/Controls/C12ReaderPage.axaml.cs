@@ -37,6 +37,11 @@ public partial class C12ReaderPage : UserControl
     private const float BaseDpi = 200f;
     private const float BaseWidth = 2720f;
     private const float BaseHeight = 3520f;
+    /// <summary>
+    /// A model circle counts as marked from this score on, as in generation's detection: about
+    /// half filled, where a printed outline alone scores about 0.1.
+    /// </summary>
+    private const double MinMarkedScore = 0.25;
 
     public bool UseModelDetection { get; set; } = true;
     /// <summary>
@@ -379,7 +384,7 @@ public partial class C12ReaderPage : UserControl
         int confidence = Math.Min(99, (int)Math.Round(outerFound * 100.0 / total));
 
         // The result stays H whenever too few outer marks are found, the template has no model
-        // circles, or the mapping throws.
+        // circles, the mapping throws, or no circle is marked.
         string modelResult = "H";
         var detected = new List<C12PointDetection>();
 
@@ -389,9 +394,9 @@ public partial class C12ReaderPage : UserControl
         {
             // 2. Build homography from detected vs expected corners
             var src = outerDets.Where(d => d.Found).Select(d => d.Detected).ToList();
-            // outerDets was built in template order, so filtering both sides by found names keeps
-            // src and dst paired point for point.
-            var dst = tmpl.Outer.Where(d => outerDets.Any(x => x.Name == d.Name && x.Found))
+            // outerDets was built in template order, so filtering both sides by position keeps
+            // src and dst paired point for point, even where boxes share a name.
+            var dst = tmpl.Outer.Where((d, i) => outerDets[i].Found)
                                 .Select(d => d.Point).ToList();
 
             if (src.Count >= 4)
@@ -409,12 +414,12 @@ public partial class C12ReaderPage : UserControl
                         detected.Add(DetectDarkSquare(bmp, mc.Name, point, Math.Max(4f, mc.Radius)));
                     }
 
-                    // Best-matching model = highest score among found circles
-                    var best = detected.Where(d => d.Found)
+                    // Best-matching model = highest score among marked circles
+                    var best = detected.Where(d => d.Found && d.Score >= MinMarkedScore)
                                        .OrderByDescending(d => d.Score)
                                        .ThenByDescending(d => d.DarkPixels)
                                        .FirstOrDefault();
-                    // Ties in Score go to the larger dark-pixel count; if no circle is found, the
+                    // Ties in Score go to the larger dark-pixel count; if no circle is marked, the
                     // page stays H.
                     modelResult = best?.Name ?? "H";
                 }

@@ -187,100 +187,114 @@ public class PdfMergerService
                 printingErrors);
         }
 
-        for (var i = 0; i < bubblePdfs.Count; i++)
+        try
         {
-            if (_cancelRequested)
+            for (var i = 0; i < bubblePdfs.Count; i++)
             {
-                break;
-            }
-
-            var bubblePdfPath = bubblePdfs[i];
-            var hallName = Path.GetFileNameWithoutExtension(bubblePdfPath);
-
-            int studentsCount;
-            // Opened only to count pages and then closed; each page is one student's sheet, and
-            // GenerateHallOutputs opens the file again for its own use.
-            using (var measureBubble = PdfReader.Open(bubblePdfPath, PdfDocumentOpenMode.Import))
-            {
-                studentsCount = measureBubble.PageCount;
-                if (studentsCount < 1)
-                {
-                    throw new Exception($"Bubble PDF '{hallName}' has no pages.");
-                }
-            }
-
-            Log($"Processing hall: {hallName} ({studentsCount} students)", LogLevel.Success);
-            var result = GenerateHallOutputs(i + 1, bubblePdfPath, options, studentsCount);
-            LogHallResult(result);
-
-            if (options.AutoPrint)
-            {
-                // Checked again after generation, which can take long, so a cancel that arrived
-                // meanwhile keeps the hall out of the print queue.
                 if (_cancelRequested)
                 {
                     break;
                 }
 
-                // Round-robin by position: with three printers, halls 1, 2, 3 and 4 go to printers
-                // 0, 1, 2 and 0.
-                var printerName = options.PrinterNames.Count > 0
-                    ? options.PrinterNames[i % options.PrinterNames.Count]
-                    : string.Empty;
+                var bubblePdfPath = bubblePdfs[i];
+                var hallName = Path.GetFileNameWithoutExtension(bubblePdfPath);
 
-                // A blank printer entry still has a queue and a worker, but no hall is ever queued
-                // to it.
-                if (!string.IsNullOrWhiteSpace(printerName))
+                int studentsCount;
+                // Opened only to count pages and then closed; each page is one student's sheet, and
+                // GenerateHallOutputs opens the file again for its own use.
+                using (var measureBubble = PdfReader.Open(bubblePdfPath, PdfDocumentOpenMode.Import))
                 {
-                    Log($"Order {i + 1}: hall '{hallName}' -> printer '{printerName}'");
-                    Log("Packet sequence: bubble sheet -> question packet(s) per student.");
-                    var queueIndex = i % options.PrinterNames.Count;
-                    try
+                    studentsCount = measureBubble.PageCount;
+                    if (studentsCount < 1)
                     {
-                        // Add throws InvalidOperationException once RequestCancel has completed
-                        // this queue, and the loop then stops generating.
-                        printingQueues![queueIndex].Add(new HallPrintJob(i + 1, printerName, result));
+                        throw new Exception($"Bubble PDF '{hallName}' has no pages.");
                     }
-                    catch (InvalidOperationException)
+                }
+
+                Log($"Processing hall: {hallName} ({studentsCount} students)", LogLevel.Success);
+                var result = GenerateHallOutputs(i + 1, bubblePdfPath, options, studentsCount);
+                LogHallResult(result);
+
+                if (options.AutoPrint)
+                {
+                    // Checked again after generation, which can take long, so a cancel that arrived
+                    // meanwhile keeps the hall out of the print queue.
+                    if (_cancelRequested)
                     {
                         break;
                     }
+
+                    // Round-robin by position: with three printers, halls 1, 2, 3 and 4 go to printers
+                    // 0, 1, 2 and 0.
+                    var printerName = options.PrinterNames.Count > 0
+                        ? options.PrinterNames[i % options.PrinterNames.Count]
+                        : string.Empty;
+
+                    // A blank printer entry still has a queue and a worker, but no hall is ever queued
+                    // to it.
+                    if (!string.IsNullOrWhiteSpace(printerName))
+                    {
+                        Log($"Order {i + 1}: hall '{hallName}' -> printer '{printerName}'");
+                        Log("Packet sequence: bubble sheet -> question packet(s) per student.");
+                        var queueIndex = i % options.PrinterNames.Count;
+                        try
+                        {
+                            // Add throws InvalidOperationException once RequestCancel has completed
+                            // this queue, and the loop then stops generating.
+                            printingQueues![queueIndex].Add(new HallPrintJob(i + 1, printerName, result));
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            break;
+                        }
+                    }
+                }
+
+                // In auto-print mode the workers report progress after printing, so it is reported
+                // here only when nothing is printed.
+                if (!options.AutoPrint)
+                {
+                    ProgressChanged?.Invoke(i + 1);
+                }
+            }
+        }
+        finally
+        {
+            if (options.AutoPrint)
+            {
+                // Completing each queue lets its worker print the jobs still waiting and then leave
+                // its loop, also when a hall failed to generate and the loop above threw.
+                foreach (var queue in printingQueues!)
+                {
+                    try
+                    {
+                        queue.CompleteAdding();
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        AppLog.Warning(
+                            "print.queue.complete_failed",
+                            "Print queue was already completed.",
+                            ex);
+                    }
+                }
+
+                // Blocks the calling thread until every printer has finished or stopped.
+                foreach (var printer in printers!)
+                {
+                    printer.Join();
                 }
             }
 
-            // In auto-print mode the workers report progress after printing, so it is reported
-            // here only when nothing is printed.
-            if (!options.AutoPrint)
+            lock (_stateLock)
             {
-                ProgressChanged?.Invoke(i + 1);
+                // Cleared so that a later RequestCancel has no queues of this run to complete.
+                _activeQueues = null;
             }
         }
 
         if (options.AutoPrint)
         {
-            // Completing each queue lets its worker print the jobs still waiting and then leave
-            // its loop.
-            foreach (var queue in printingQueues!)
-            {
-                try
-                {
-                    queue.CompleteAdding();
-                }
-                catch (InvalidOperationException ex)
-                {
-                    AppLog.Warning(
-                        "print.queue.complete_failed",
-                        "Print queue was already completed.",
-                        ex);
-                }
-            }
-
-            // Blocks the calling thread until every printer has finished or stopped.
-            foreach (var printer in printers!)
-            {
-                printer.Join();
-            }
-
             if (printingErrors is not null && !printingErrors.IsEmpty)
             {
                 // Only the first recorded worker error becomes the inner exception. A
@@ -298,12 +312,6 @@ public class PdfMergerService
             {
                 throw new OperationCanceledException("Printing cancelled.");
             }
-        }
-
-        lock (_stateLock)
-        {
-            // Cleared so that a later RequestCancel has no queues of this run to complete.
-            _activeQueues = null;
         }
     }
 
@@ -1190,8 +1198,9 @@ public class PdfMergerService
     }
 
     /// <summary>
-    /// Detected codes A to D map to indexes 0 to 3, and any other code throws. Without detection,
-    /// or past its end, the student's position is taken modulo modelsCount.
+    /// Detected codes A to D map to indexes 0 to 3 within modelsCount, and any other code, or one
+    /// past the models configured, throws. Without detection, or past its end, the student's
+    /// position is taken modulo modelsCount.
     /// </summary>
     private static int ResolveModelIndex(
         int studentIndex,
@@ -1207,10 +1216,10 @@ public class PdfMergerService
         return modelCode.ToUpperInvariant() switch
         {
             "A" => 0,
-            "B" => 1,
-            "C" => 2,
-            "D" => 3,
-            _ => throw new Exception($"Unsupported detected model '{modelCode}' at student {studentIndex + 1}.")
+            "B" when modelsCount > 1 => 1,
+            "C" when modelsCount > 2 => 2,
+            "D" when modelsCount > 3 => 3,
+            _ => throw new Exception($"Unsupported detected model '{modelCode}' at student {studentIndex + 1} for {modelsCount} model(s).")
         };
     }
 

@@ -33,6 +33,11 @@ public static class StudentModelDetectionService
     /// resolution.
     /// </summary>
     private const float BaseDpi = 200f;
+    /// <summary>
+    /// A circle counts as marked from this score on, about half filled: fully black it scores about
+    /// 0.51 over its search disc of 1.4 times its radius, and a printed outline alone about 0.1.
+    /// </summary>
+    private const double MinMarkedScore = 0.25;
 
     public static StudentModelDetectionResult DetectModels(string pdfPath, int threshold = 140, float dpi = BaseDpi)
     {
@@ -83,9 +88,9 @@ public static class StudentModelDetectionService
         if (foundCount < 4 || template.ModelCircles.Count == 0) return "H";
 
         var src = outerDetections.Where(d => d.Found).Select(d => d.Detected).ToList();
-        // Keeps the template points whose name has a found detection, in template order, so they
-        // pair with src by position.
-        var dst = template.Outer.Where(d => outerDetections.Any(x => x.Name == d.Name && x.Found)).Select(d => d.Point).ToList();
+        // Keeps the template points whose own detection was found, in template order, so they
+        // pair with src by position even where boxes share a name.
+        var dst = template.Outer.Where((d, i) => outerDetections[i].Found).Select(d => d.Point).ToList();
         if (src.Count < 4 || dst.Count < 4) return "H";
 
         try
@@ -101,9 +106,9 @@ public static class StudentModelDetectionService
                 // Circles are searched at their own scaled radius, never smaller than 4 pixels.
                 modelDetections.Add(DetectDarkSquare(bitmap, pt.Name, mapped, Math.Max(4f, pt.Radius), threshold));
             }
-            // Highest fill ratio wins and the dark pixel count breaks ties; blank circles are not
-            // Found and so cannot win.
-            var best = modelDetections.Where(d => d.Found && IsResolvedModel(d.Name)).OrderByDescending(d => d.Score).ThenByDescending(d => d.DarkPixels).FirstOrDefault();
+            // Highest fill ratio wins and the dark pixel count breaks ties; blank or only outlined
+            // circles stay under MinMarkedScore and so cannot win.
+            var best = modelDetections.Where(d => d.Found && d.Score >= MinMarkedScore && IsResolvedModel(d.Name)).OrderByDescending(d => d.Score).ThenByDescending(d => d.DarkPixels).FirstOrDefault();
             return best?.Name ?? "H";
         }
         catch (Exception ex)
