@@ -89,6 +89,16 @@ public class ToolsTests
     /// </summary>
     private static Point At150(double x, double y) => new(x * 150 / 72, y * 150 / 72);
 
+    private string Broken()
+    {
+        var path = Path.Combine(_root, "broken.pdf");
+        File.WriteAllText(path, "not a pdf");
+        return path;
+    }
+
+    private static Task LoadAlignmentPdf(CalibrationPage page, string pdf) => (Task)typeof(CalibrationPage)
+        .GetMethod("LoadPdfAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, [pdf])!;
+
     private static string Counts(C12ReaderPage checker) =>
         string.Join(" ", "ABCDH".Select(m => Get<TextBlock>(checker, m + "CountBadge").Text));
 
@@ -114,6 +124,21 @@ public class ToolsTests
         // A lettered mark covers what is under it with a white disc around its letter.
         Assert.False(IsDark(Pixel(stamped, 45, 20)));
         Assert.False(IsDark(Pixel(sheet, 150, 200)));
+    }
+
+    [AvaloniaFact]
+    public void Stamper_keeps_nothing_of_the_last_pdf_after_one_that_fails_to_open()
+    {
+        var window = Open();
+        ShowTool(window, "TitleBtnStamper");
+        var stamper = Tools(window).Stamper;
+        stamper.LoadDocument(Pdfs.Write(Path.Combine(_root, "sheet.pdf"), 300, 310));
+        stamper.LoadDocument(Broken());
+
+        Click(Labelled(stamper, "Next page"));
+        Click(Labelled(stamper, "Zoom in"));
+        Click(Labelled(stamper, "Save"));
+        Assert.Equal("Open a PDF first.", Get<TextBlock>(stamper, "FooterStatusLabel").Text);
     }
 
     [AvaloniaFact]
@@ -147,14 +172,36 @@ public class ToolsTests
     }
 
     [AvaloniaFact]
+    public void Sorter_shows_no_released_thumbnail_after_a_pdf_that_fails_to_open_or_when_attached_again()
+    {
+        var window = Open();
+        ShowTool(window, "TitleBtnSorter");
+        var sorter = Tools(window).Sorter;
+        var source = Get<WrapPanel>(sorter, "SourceWrapPanel");
+        var scan = Pdfs.Write(Path.Combine(_root, "scan.pdf"), 200, 210, 220);
+        sorter.LoadPdfFromExternal(scan);
+        TestSetup.WaitFor(() => source.Children.Count == 3);
+        sorter.LoadPdfFromExternal(Broken());
+        TestSetup.WaitFor(() => Get<TextBlock>(sorter, "StatusSelectedText").Text!.StartsWith("خطأ"));
+        Assert.Empty(source.Children);
+
+        sorter.LoadPdfFromExternal(scan);
+        TestSetup.WaitFor(() => source.Children.Count == 3);
+        var host = (Panel)sorter.Parent!;
+        host.Children.Remove(sorter);
+        host.Children.Add(sorter);
+        // A released bitmap has no size to give.
+        TestSetup.WaitFor(() => source.GetLogicalDescendants().OfType<Image>().Count(i => i.Source!.Size.Width > 0) == 3);
+    }
+
+    [AvaloniaFact]
     public async Task Alignment_boxes_and_model_circles_drawn_are_saved_and_read_back()
     {
         File.Delete(AlignmentProfileStore.ProfilePath);
         var window = Open();
         ShowTool(window, "TitleBtnAlignment");
         var page = Tools(window).Calibration;
-        var load = typeof(CalibrationPage).GetMethod("LoadPdfAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        await (Task)load.Invoke(page, [Pdfs.Write(Path.Combine(_root, "sheet.pdf"), 300)])!;
+        await LoadAlignmentPdf(page, Pdfs.Write(Path.Combine(_root, "sheet.pdf"), 300));
         var overlay = Get<Canvas>(page, "OverlayCanvas");
 
         Mouse(window, overlay, At150(20, 30), At150(60, 50));
@@ -199,6 +246,36 @@ public class ToolsTests
         Mouse(window, Get<Canvas>(Tools(window).Stamper, "StampCanvas"), At150(300, 200));
         Click(Labelled(Tools(window).Stamper, "Save"));
         TestSetup.WaitFor(() => IsDark(Pixel(blank, 300, 200)));
+    }
+
+    [AvaloniaFact]
+    public async Task Alignment_page_lists_no_page_of_the_last_pdf_after_one_that_fails_to_open()
+    {
+        var window = Open();
+        ShowTool(window, "TitleBtnAlignment");
+        var page = Tools(window).Calibration;
+        var rows = Get<StackPanel>(page, "PageListPanel");
+        await LoadAlignmentPdf(page, Pdfs.Write(Path.Combine(_root, "sheet.pdf"), 300, 310));
+        Assert.Equal(2, rows.Children.Count);
+
+        await LoadAlignmentPdf(page, Broken());
+        Assert.Empty(rows.Children);
+        Get<TextBox>(page, "PageSearchBox").Text = "Page";
+        Assert.Empty(rows.Children);
+    }
+
+    [AvaloniaFact]
+    public async Task Checker_leaves_out_a_pdf_it_cannot_open_and_lists_the_pages_of_the_others()
+    {
+        var folder = TestSetup.NewFolder("broken");
+        File.WriteAllText(Path.Combine(folder, "a.pdf"), "not a pdf");
+        Pdfs.Write(Path.Combine(folder, "b.pdf"), 300, 301);
+        var checker = Tools(Open()).C12Reader;
+
+        await checker.LoadFolderFromExternalAsync(folder);
+
+        Assert.Equal("Total Pages: 2", Get<TextBlock>(checker, "TotalPagesStatusText").Text);
+        Assert.Equal(2, Get<StackPanel>(checker, "PageListPanel").Children.Count);
     }
 
     [AvaloniaFact]

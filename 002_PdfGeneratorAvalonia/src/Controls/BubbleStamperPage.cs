@@ -207,10 +207,14 @@ public partial class BubbleStamperPage : UserControl
         try
         {
             // Releases the previous document, bitmaps and working copy before state is reset, so
-            // nothing from the old file lingers.
+            // nothing from the old file lingers, even when the new file then fails to open.
             _pdf?.Dispose();
+            _pdf = null;
             _pageBitmap?.Dispose();
+            _pageBitmap = null;
             _avaloniaBitmap?.Dispose();
+            _avaloniaBitmap = null;
+            PageImage.Source = ThumbnailImage.Source = null;
             ReleaseWorkingCopy();
             _sourcePath = path;
             _pdfPath = path;
@@ -489,12 +493,9 @@ public partial class BubbleStamperPage : UserControl
         {
             try
             {
-                // Deletes and then moves instead of moving with overwrite. A failure between the
-                // two steps is retried on the next pass.
-                if (File.Exists(targetPath))
-                    File.Delete(targetPath);
-
-                File.Move(sourcePath, targetPath);
+                // Moves with overwrite, which replaces the target in one step, so a failure leaves
+                // the original in place and is retried on the next pass.
+                File.Move(sourcePath, targetPath, overwrite: true);
                 return;
             }
             catch (Exception ex)

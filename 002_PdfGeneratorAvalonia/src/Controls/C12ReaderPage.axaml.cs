@@ -75,7 +75,12 @@ public partial class C12ReaderPage : UserControl
     private System.Drawing.Bitmap? _pageSdBmp;
     private Avalonia.Media.Imaging.Bitmap? _pageAvBmp;
     private int _pageIndex = 0;
+    /// <summary>
+    /// Cancelled when another folder is opened, which ends the analysis of the one before; the page
+    /// render of that analysis still running is kept in _analysisRun.
+    /// </summary>
     private CancellationTokenSource? _scanCts;
+    private Task<C12PageAnalysis>? _analysisRun;
     /// <summary>
     /// This DPI is used to render pages for detection and also sets the template scale, so changing
     /// it between analyses changes where marks are sought.
@@ -189,6 +194,11 @@ public partial class C12ReaderPage : UserControl
     private async Task LoadFolderAsync(string folderPath)
     {
         SetAnalysisStatus("Loading folder...");
+        // The previous folder's analysis is stopped, and the page it is rendering is awaited, so
+        // its documents are not disposed under it.
+        _scanCts?.Cancel();
+        _scanCts = new CancellationTokenSource();
+        if (_analysisRun != null) await Task.WhenAny(_analysisRun);
         // All per-folder state is dropped first; because _pages, _thumbCache and _analyses are
         // cleared together, their indices stay aligned for the new folder.
         DisposeAll();
@@ -207,10 +217,10 @@ public partial class C12ReaderPage : UserControl
             int gi = 0;
             foreach (var pdfPath in pdfPaths)
             {
-                // Each document stays open in _pdfCache for later rendering; if one fails to load,
-                // the catch below ends the loop and the pages already added are kept.
-                var pdf = PdfDocument.Load(pdfPath);
-                _pdfCache[pdfPath] = pdf;
+                // Each document stays open in _pdfCache for later rendering; one that fails to load
+                // is left out and the other files still load.
+                var pdf = GetPdf(pdfPath);
+                if (pdf == null) continue;
                 for (int pi = 0; pi < pdf.PageCount; pi++)
                 {
                     // gi counts across all files: two PDFs with 3 and 2 pages get global indices
@@ -231,7 +241,7 @@ public partial class C12ReaderPage : UserControl
             RefreshPageList();
             RefreshInfoPanel(null);
             UpdateSummaryBar();
-            SetAnalysisStatus($"Loaded {_pages.Count} page(s) from {pdfPaths.Count} PDF file(s).");
+            SetAnalysisStatus($"Loaded {_pages.Count} page(s) from {_pdfCache.Count} PDF file(s).");
 
             // Loading ends by analysing every page automatically; an exception during that
             // analysis is also reported through the catch below.
@@ -332,16 +342,19 @@ public partial class C12ReaderPage : UserControl
 
         // Rendering at _analysisDpi and detection both run off the UI thread; the bitmap is
         // disposed when the lambda returns, after AnalyzeBitmap has finished with it.
-        var analysis = await Task.Run(() =>
+        var scan = _scanCts;
+        var analysis = await (_analysisRun = Task.Run(() =>
         {
             var size = pdf.PageSizes[item.PageIndex];
             int w = Math.Max(1, (int)(size.Width * _analysisDpi / 72f));
             int h = Math.Max(1, (int)(size.Height * _analysisDpi / 72f));
             using var bmp = (System.Drawing.Bitmap)pdf.Render(item.PageIndex, w, h, _analysisDpi, _analysisDpi, false);
             return AnalyzeBitmap(bmp, item.PageIndex);
-        });
+        }));
 
-        // Analysing a page again overwrites its earlier result.
+        // A result of a folder replaced meanwhile is dropped; analysing a page again overwrites its
+        // earlier result.
+        if (scan?.IsCancellationRequested == true) return;
         _analyses[itemIndex] = analysis;
         if (itemIndex == _pageIndex) await RenderCurrentPageAsync();
     }
@@ -349,10 +362,13 @@ public partial class C12ReaderPage : UserControl
     private async Task AnalyzeAllPagesAsync()
     {
         SetAnalysisStatus("Analyzing all pages...");
-        // Pages are analysed one at a time and in order, with the status updated after each one.
+        // Pages are analysed one at a time and in order, with the status updated after each one,
+        // until another folder is opened.
+        var scan = _scanCts;
         for (int i = 0; i < _pages.Count; i++)
         {
             await AnalyzePageAsync(i);
+            if (scan?.IsCancellationRequested == true) return;
             SetAnalysisStatus($"Analyzed {i + 1}/{_pages.Count}...");
         }
         RefreshPageList();

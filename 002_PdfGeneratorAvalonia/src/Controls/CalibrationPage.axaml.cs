@@ -128,11 +128,13 @@ namespace PdfGeneratorAvalonia.Controls
         {
             SetStatus("Loading...");
             // All state tied to the previous document is discarded before the new one is opened,
-            // including undo history.
+            // including undo history, and the page list that shows its thumbnails is emptied.
             _pdf?.Dispose();
+            _pdf = null;
             foreach (var thumb in _thumbCache)
                 thumb?.Dispose();
             _thumbCache.Clear();
+            RefreshPageList();
             _boxes.Clear();
             _circles.Clear();
             _undoStack.Clear();
@@ -425,11 +427,6 @@ namespace PdfGeneratorAvalonia.Controls
             if (_pdf == null)
                 return;
 
-            // The previous page's bitmaps are disposed before being replaced, since they are owned
-            // solely by these fields.
-            _pageSdBmp?.Dispose();
-            _pageAvBmp?.Dispose();
-
             // Page sizes are in points; they set the scale used for all shape conversions on this
             // page.
             var size = _pdf.PageSizes[_pageIndex];
@@ -449,6 +446,11 @@ namespace PdfGeneratorAvalonia.Controls
                 return (sd, av);
             });
 
+            // The previous page's bitmaps, owned solely by these fields, are disposed only once
+            // replaced: until then the image shows them, and an overlapping render replaces them
+            // in turn.
+            _pageSdBmp?.Dispose();
+            _pageAvBmp?.Dispose();
             _pageSdBmp = rendered.sd;
             _pageAvBmp = rendered.av;
 

@@ -237,7 +237,8 @@ namespace PdfGeneratorAvalonia.Controls
             SetStatus("جارٍ تحميل الملف...");
 
             // Releases the old document and every thumbnail bitmap, and resets lists, selections
-            // and history, before the new file is opened.
+            // and history, before the new file is opened; the cards that show those thumbnails go
+            // with them.
             _pdf?.Dispose();
             foreach (var p in _pages) p.Dispose();
             _pages.Clear();
@@ -246,6 +247,8 @@ namespace PdfGeneratorAvalonia.Controls
             _sortedSelected.Clear();
             _undoStack.Clear();
             _redoStack.Clear();
+            SourceWrapPanel.Children.Clear();
+            SortedWrapPanel.Children.Clear();
 
             _pdfPath = path;
 
@@ -296,7 +299,8 @@ namespace PdfGeneratorAvalonia.Controls
             catch (Exception ex)
             {
                 // Any failure while opening or rendering ends here. Pages rendered before the
-                // failure stay in _pages.
+                // failure stay in _pages and are shown, before the error.
+                RefreshBothPanels();
                 SetStatus("خطأ: " + ex.Message);
             }
         }
@@ -585,7 +589,16 @@ namespace PdfGeneratorAvalonia.Controls
             // Releases the Pdfium document and every thumbnail when the page leaves the visual
             // tree.
             _pdf?.Dispose();
+            _pdf = null;
             foreach (var p in _pages) p.Dispose();
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            // A page attached again after its release loads its file anew, thumbnails and all.
+            if (_pdf == null && _pages.Count > 0)
+                _ = LoadPdfAsync(_pdfPath!);
         }
     }
 }
