@@ -70,14 +70,15 @@ namespace PdfGeneratorAvalonia.Controls
         // ── Load from settings ────────────────────────────────────────────
         public void LoadFromSettings(AppSettings settings)
         {
-            // Assigned first, so every control update below goes through its change handler and
-            // saves the settings again.
+            // Holds a reference to the loaded config object, taken before any handler runs. Each
+            // handler below, and the device RefreshDeviceList selects, assigns a new object to
+            // Settings.Scanner, but the values read from cfg stay those loaded here.
+            var cfg = settings.Scanner;
+
+            // Assigned before the controls are set, so every control update below goes through its
+            // change handler and saves the settings again.
             Settings = settings;
             RefreshDeviceList();
-
-            // Holds a reference to the loaded config object. Each handler below assigns a new
-            // object to Settings.Scanner, but the values read from cfg stay those loaded here.
-            var cfg = settings.Scanner;
 
             // Select device
             if (!string.IsNullOrEmpty(cfg.DeviceId))

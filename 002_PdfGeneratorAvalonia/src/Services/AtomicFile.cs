@@ -28,9 +28,10 @@ namespace PdfGeneratorAvalonia.Services
             try
             {
                 IOFile.WriteAllText(temporaryPath, content, new UTF8Encoding(false));
-                // Reopening the file and flushing with true pushes the operating system's buffers
-                // to the storage device before the swap.
-                using (var stream = new FileStream(temporaryPath, FileMode.Open, FileAccess.Read, FileShare.None))
+                // Reopening the file for writing and flushing with true pushes the operating
+                // system's buffers to the storage device before the swap; a stream that cannot
+                // write skips that step.
+                using (var stream = new FileStream(temporaryPath, FileMode.Open, FileAccess.Write, FileShare.None))
                 {
                     stream.Flush(true);
                 }
@@ -68,7 +69,7 @@ namespace PdfGeneratorAvalonia.Services
             try
             {
                 await IOFile.WriteAllTextAsync(temporaryPath, content, new UTF8Encoding(false));
-                await using (var stream = new FileStream(temporaryPath, FileMode.Open, FileAccess.Read, FileShare.None, 4096, FileOptions.Asynchronous))
+                await using (var stream = new FileStream(temporaryPath, FileMode.Open, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous))
                 {
                     await stream.FlushAsync();
                     stream.Flush(true);
