@@ -279,6 +279,26 @@ public class ToolsTests
     }
 
     [AvaloniaFact]
+    public async Task Opening_a_folder_stops_the_analysis_of_the_last_one()
+    {
+        var first = TestSetup.NewFolder("first");
+        Pdfs.Write(Path.Combine(first, "hall.pdf"), 300, 301, 302, 303, 304, 305);
+        var second = TestSetup.NewFolder("second");
+        Pdfs.Write(Path.Combine(second, "hall.pdf"), 300);
+        var checker = Tools(Open()).C12Reader;
+        var status = Get<TextBlock>(checker, "AnalysisStatusText");
+
+        var loading = checker.LoadFolderFromExternalAsync(first);
+        // Between two pages of the first folder, the next one being analysed.
+        TestSetup.WaitFor(() => status.Text!.StartsWith("Analyzed "));
+        await checker.LoadFolderFromExternalAsync(second);
+        await loading;
+
+        Assert.Equal(1, Counts(checker).Split(' ').Sum(int.Parse));
+        Assert.Equal("Analysis completed", status.Text);
+    }
+
+    [AvaloniaFact]
     public async Task Without_detection_the_checker_cycles_through_the_models_count_as_generation_does()
     {
         var window = Open();
