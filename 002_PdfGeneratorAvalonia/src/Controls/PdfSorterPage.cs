@@ -444,8 +444,9 @@ namespace PdfGeneratorAvalonia.Controls
             }
 
             // With nothing chosen, every page is exported in source order, so the empty check
-            // below only fires for a document with no pages.
-            var order = _sorted.Count > 0 ? _sorted : Enumerable.Range(0, _pages.Count).ToList();
+            // below only fires for a document with no pages. The chosen order is copied, so a
+            // transfer made while the export runs does not change it.
+            var order = _sorted.Count > 0 ? _sorted.ToList() : Enumerable.Range(0, _pages.Count).ToList();
             if (order.Count == 0)
             {
                 SetStatus("لا توجد صفحات للتصدير.");
