@@ -37,11 +37,6 @@ public partial class C12ReaderPage : UserControl
     private const float BaseDpi = 200f;
     private const float BaseWidth = 2720f;
     private const float BaseHeight = 3520f;
-    /// <summary>
-    /// A model circle counts as marked from this score on, as in generation's detection: about
-    /// half filled, where a printed outline alone scores about 0.1.
-    /// </summary>
-    private const double MinMarkedScore = 0.25;
 
     public bool UseModelDetection { get; set; } = true;
     /// <summary>
@@ -430,8 +425,8 @@ public partial class C12ReaderPage : UserControl
                         detected.Add(DetectDarkSquare(bmp, mc.Name, point, Math.Max(4f, mc.Radius)));
                     }
 
-                    // Best-matching model = highest score among marked circles
-                    var best = detected.Where(d => d.Found && d.Score >= MinMarkedScore)
+                    // Best-matching model = highest score among marked circles, by generation's rule
+                    var best = detected.Where(d => d.Found && d.Score >= StudentModelDetectionService.MinMarkedScore)
                                        .OrderByDescending(d => d.Score)
                                        .ThenByDescending(d => d.DarkPixels)
                                        .FirstOrDefault();

@@ -36,8 +36,9 @@ public static class StudentModelDetectionService
     /// <summary>
     /// A circle counts as marked from this score on, about half filled: fully black it scores about
     /// 0.51 over its search disc of 1.4 times its radius, and a printed outline alone about 0.1.
+    /// The model checker counts a mark by the same rule.
     /// </summary>
-    private const double MinMarkedScore = 0.25;
+    internal const double MinMarkedScore = 0.25;
 
     public static StudentModelDetectionResult DetectModels(string pdfPath, int threshold = 140, float dpi = BaseDpi)
     {
