@@ -24,7 +24,7 @@ public sealed class AppState
     /// <summary>
     /// Removes the student's packet from every exam.
     /// </summary>
-    public void ExamPackets_RemoveForStudent(string studentId)
+    public void RemoveExamPacketsForStudent(string studentId)
     {
         foreach (var exam in Exams)
             exam.Packets.RemoveAll(p => p.StudentId == studentId);

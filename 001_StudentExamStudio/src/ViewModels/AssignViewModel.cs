@@ -63,8 +63,8 @@ public sealed class AssignViewModel : ViewModelBase
         // Takes the clicked row as the command parameter and ignores any parameter that is not a
         // StudentHallRow.
         RemoveStudentCmd = new RelayCommand(obj =>
-        { if (obj is StudentHallRow sh) RemoveStudentFromHall(sh); }, (Func<object, bool>?)null);
-        ExportListCmd = new RelayCommand(ExportList, (Func<bool>?)null);
+        { if (obj is StudentHallRow sh) RemoveStudentFromHall(sh); });
+        ExportListCmd = new RelayCommand(ExportList);
     }
 
     // ── Public collections ────────────────────────────────────────────────────

@@ -100,7 +100,7 @@ public sealed class ExamCorrectionRow
     /// by zero. For example, 2 of 3 gives 66.67, which becomes 67. Math.Round rounds midpoints to
     /// even by default, so 1 of 8 (12.5) gives 12.
     /// </summary>
-    public int CompletionPercent => TotalCount > 0 ? (int)Math.Round((double)CorrectedCount * 100d / TotalCount) : 0;
+    public int CompletionPercent => TotalCount > 0 ? (int)Math.Round(CorrectedCount * 100d / TotalCount) : 0;
 }
 
 /// <summary>

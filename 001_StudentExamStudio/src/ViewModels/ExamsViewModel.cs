@@ -808,7 +808,7 @@ public sealed class ExamsViewModel : ViewModelBase
                 return; // A newer save owns the final CFlow state and status message.
             }
             _main.SaveState();
-            PublishProgress = MaxQuestionCount;
+            PublishProgress = 100;
             _main.StatusMessage = $"Published to CFlow - {DateTime.Now:HH:mm:ss}";
         }
         catch (OperationCanceledException)

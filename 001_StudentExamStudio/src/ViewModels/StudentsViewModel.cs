@@ -759,7 +759,7 @@ namespace StudentExamStudio.ViewModels
             var id = SelectedStudent.Id;
 
             _main.State.Students.RemoveAll(s => s.Id == id);
-            _main.State.ExamPackets_RemoveForStudent(id);
+            _main.State.RemoveExamPacketsForStudent(id);
             _main.State.HallAssignments.RemoveAll(x => x.StudentId == id);
             _main.State.SubjectRetakes.RemoveAll(x => x.StudentId == id);
             _main.State.Corrections.RemoveAll(c => c.StudentId == id);
