@@ -185,8 +185,8 @@ public sealed class AppStorage
     {
         // Names have one-second resolution, so two backups within the same second share a name and
         // the later replaces the earlier.
-        var fingerprint = $"backup_{DateTime.Now:yyyyMMdd_HHmmss}.json";
-        var path = Path.Combine(BackupDirectory, fingerprint);
+        var fileName = $"backup_{DateTime.Now:yyyyMMdd_HHmmss}.json";
+        var path = Path.Combine(BackupDirectory, fileName);
         // Writes only the file: no validation, and neither the database nor the last-good copy
         // changes.
         AtomicFile.WriteAllText(path, JsonSerializer.Serialize(state, AppJson.Options));

@@ -695,13 +695,13 @@ public static class OmrPdfBuilder
             return packetRecipients
                 .Select((packet, index) =>
                 {
-                    assignments.TryGetValue(packet.StudentId, out var students);
+                    assignments.TryGetValue(packet.StudentId, out var packetAssignment);
                     return new SheetRecipient(
                         state.Students.FirstOrDefault(student => student.Id == packet.StudentId),
                         GetStudentNumber(state, packet.StudentId),
                         packet.ExamCode,
                         NormalizeFormVersion(packet.FormVersion, index),
-                        FirstNotEmpty(packet.HallName, students?.HallName, hallName));
+                        FirstNotEmpty(packet.HallName, packetAssignment?.HallName, hallName));
                 })
                 .Where(x => x.Student is not null && MatchesExamScope(x.Student!, exam, state))
                 .Select(x => x.WithDefaults())
@@ -1002,8 +1002,7 @@ public static class OmrPdfBuilder
     {
         var digits = ExtractDigits(raw);
         if (string.IsNullOrWhiteSpace(digits)) return "000000";
-        digits = digits.Length > 6 ? digits[^6..] : digits.PadLeft(6, '0');
-        return digits;
+        return digits.Length > 6 ? digits[^6..] : digits.PadLeft(6, '0');
     }
 
     /// <summary>

@@ -162,8 +162,7 @@ public sealed class ScannerService : System.IDisposable
         var appBitness = System.Environment.Is64BitProcess ? "64-bit" : "32-bit";
         var twain64 = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System), "twaindsm.dll");
         var twain32 = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), "twain_32.dll");
-        var dsmPath = twain64;
-        Log?.Invoke($"TWAIN diagnostic: application={appBitness}, DSM={dsmPath}");
+        Log?.Invoke($"TWAIN diagnostic: application={appBitness}, DSM={twain64}");
 
         // A 64-bit process can load only the 64-bit manager, so without that file there is nothing
         // to try.
@@ -257,11 +256,9 @@ public sealed class ScannerService : System.IDisposable
             if (preferredSource != null) return preferredSource;
         }
 
-        var canonSource = _session.FirstOrDefault(s => ContainsScannerName(s.Name)) ??
-                          _session.FirstOrDefault(s => s.Name.Contains("Canon", System.StringComparison.OrdinalIgnoreCase)) ??
-                          _session.FirstOrDefault();
-
-        return canonSource;
+        return _session.FirstOrDefault(s => ContainsScannerName(s.Name)) ??
+               _session.FirstOrDefault(s => s.Name.Contains("Canon", System.StringComparison.OrdinalIgnoreCase)) ??
+               _session.FirstOrDefault();
     }
 
     /// <summary>

@@ -110,7 +110,7 @@ public static class WiaScannerService
 
         dynamic manager = Activator.CreateInstance(type)!;
 
-        dynamic? canonScanner = null;
+        dynamic? preferredDevice = null;
         dynamic? canonOther = null;
         dynamic? firstDevice = null;
 
@@ -131,7 +131,7 @@ public static class WiaScannerService
             if (!string.IsNullOrWhiteSpace(preferred)
                 && name.Contains(preferred, StringComparison.OrdinalIgnoreCase))
             {
-                canonScanner = info;
+                preferredDevice = info;
                 break;
             }
 
@@ -139,7 +139,7 @@ public static class WiaScannerService
                 canonOther ??= info;
         }
 
-        dynamic? selectedInfo = canonScanner ?? canonOther ?? firstDevice;
+        dynamic? selectedInfo = preferredDevice ?? canonOther ?? firstDevice;
         if (selectedInfo is null)
             return null;
 
