@@ -32,9 +32,8 @@ public partial class MainWindow : Window
         var modelsCount = SettingsCardCtrl.ModelsCount;
         var pagesPerStudent = SettingsCardCtrl.PagesPerStudent;
         var blankAfterQuestions = SettingsCardCtrl.BlankAfterQuestions;
-        // Despite its name, this holds the number of selected halls. It feeds the halls card and
-        // the file count.
-        var modelsCount2 = GetSelectedHallNames().Count;
+        // The number of selected halls feeds the halls card and the file count.
+        var selectedHallsCount = GetSelectedHallNames().Count;
 
         // Student count from bubble PDFs.
         var totalStudents = knownStudents ?? 0;
@@ -63,13 +62,13 @@ public partial class MainWindow : Window
         var pagesPerCopy = 2 + (pagesPerStudent) + (blankAfterQuestions ? 1 : 0);
         var totalPages = totalStudents * pagesPerCopy;
         // One output file per selected hall.
-        var filesCount = modelsCount2;
+        var filesCount = selectedHallsCount;
 
         // Update queue summary cards.
         SummaryPrintModels.Text = modelsCount.ToString();
         // Zero values show "--" instead of 0.
         SummaryPrintStudents.Text = totalStudents > 0 ? totalStudents.ToString("N0") : "--";
-        SummaryPrintHalls.Text = modelsCount2 > 0 ? modelsCount2.ToString() : "--";
+        SummaryPrintHalls.Text = selectedHallsCount > 0 ? selectedHallsCount.ToString() : "--";
         SummaryPrintPages.Text = totalPages > 0 ? totalPages.ToString("N0") : "--";
         SummaryPrintFiles.Text = filesCount > 0 ? filesCount.ToString() : "--";
 
