@@ -361,11 +361,11 @@ public class PdfMergerService
         // The questions PDF holds the models as consecutive blocks of PagesPerModel pages. For
         // example, 4 models of 3 pages need at least 12 pages; any pages beyond that are never
         // used.
-        var questionStudents = options.ModelsCount * options.PagesPerModel;
-        if (questionsReader.PageCount < questionStudents)
+        var requiredQuestionPages = options.ModelsCount * options.PagesPerModel;
+        if (questionsReader.PageCount < requiredQuestionPages)
         {
             throw new Exception(
-                $"Questions PDF has {questionsReader.PageCount} pages, but at least {questionStudents} are required.");
+                $"Questions PDF has {questionsReader.PageCount} pages, but at least {requiredQuestionPages} are required.");
         }
 
         // Packet files go under OutputFolder/print_jobs/<hall>/, one subfolder per kind; the
