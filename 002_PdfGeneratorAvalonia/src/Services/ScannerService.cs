@@ -151,7 +151,7 @@ public static class ScannerService
         return pdf;
     }
 
-    // ---- ScannerService: Step 2 — ScanToImagesAsync ----
+    // ---- ScanToImagesAsync ----
     /// <summary>
     /// Performs the actual WIA scan operation. Saves each page as a PNG file.
     /// Runs on a real thread (not thread pool) because COM must be in STA.
@@ -335,7 +335,7 @@ public static class ScannerService
         return imagePaths;
     }
 
-    // ---- ScannerService: Step 3 — ConvertImagesToPdf ----
+    // ---- ConvertImagesToPdf ----
     /// <summary>
     /// Creates a single PDF from a list of JPEG/PNG image files.
     /// Each image becomes one page, sized to match the image dimensions.
