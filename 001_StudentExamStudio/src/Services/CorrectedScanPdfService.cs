@@ -480,21 +480,21 @@ public static class CorrectedScanPdfService
     private static bool TryDrawEstimatedFormBubble(Graphics g, Bitmap source, int formIndex, RectangleF qr)
     {
         if (qr.Width <= 0 || qr.Height <= 0) return false;
-        // Sizes scale with page width divided by 595. Example: a 1654 px page gives f ≈ 2.78, so
-        // the row sits about 50 px above the QR, bubbles are about 50 px apart and the radius is
-        // about 23.6 px.
-        var f = source.Width / 595f;
-        var rowY = qr.Top - 18f * f;
-        var firstX = qr.Left + 8f * f;
-        var step = 18f * f;
-        var radius = 8.5f * f;
+        // Sizes scale with page width divided by 595. Example: a 1654 px page gives about 2.78 pixels
+        // per point, so the row sits about 50 px above the QR, bubbles are about 50 px apart and the
+        // radius is about 23.6 px.
+        var pixelsPerPoint = source.Width / 595f;
+        var rowY = qr.Top - 18f * pixelsPerPoint;
+        var firstX = qr.Left + 8f * pixelsPerPoint;
+        var step = 18f * pixelsPerPoint;
+        var radius = 8.5f * pixelsPerPoint;
         // Returns false, so the caller falls back to its pixel search, when the row would start
         // above the page or left of it, or would run past its right edge.
         if (rowY <= 0 || firstX <= 0 || firstX + step * 3f >= source.Width) return false;
 
         // Hollow blue rings on every letter, then a larger ring on the chosen one.
         using var ring = new Pen(Color.FromArgb(105, 37, 99, 235), Math.Max(1.5f, source.Width / 1100f));
-        using var red = new Pen(CorrectAnswerColor, Math.Max(3f, source.Width / 650f));
+        using var chosenPen = new Pen(CorrectAnswerColor, Math.Max(3f, source.Width / 650f));
         for (var i = 0; i < 4; i++)
         {
             var cx = firstX + i * step;
@@ -503,7 +503,7 @@ public static class CorrectedScanPdfService
         var chosenX = firstX + formIndex * step;
         // The chosen ring is 1.2 times the base radius, so it encloses the thin ring already drawn
         // on the same letter.
-        g.DrawEllipse(red, chosenX - radius * 1.2f, rowY - radius * 1.2f, radius * 2.4f, radius * 2.4f);
+        g.DrawEllipse(chosenPen, chosenX - radius * 1.2f, rowY - radius * 1.2f, radius * 2.4f, radius * 2.4f);
         return true;
     }
 
@@ -734,8 +734,8 @@ public static class CorrectedScanPdfService
 
                 // Center: white halo + red dot
                 var dotSize = Math.Max(2.6f, stats.BubbleRadius * 0.16f);
-                var crosshairR = dotSize + 1.2f * scale;
-                g.FillEllipse(whiteCenterDot, centerX - crosshairR, centerY - crosshairR, crosshairR * 2, crosshairR * 2);
+                var haloRadius = dotSize + 1.2f * scale;
+                g.FillEllipse(whiteCenterDot, centerX - haloRadius, centerY - haloRadius, haloRadius * 2, haloRadius * 2);
                 g.FillEllipse(centerDot, centerX - dotSize, centerY - dotSize, dotSize * 2, dotSize * 2);
                 g.DrawEllipse(whiteStroke, centerX - dotSize, centerY - dotSize, dotSize * 2, dotSize * 2);
             }
@@ -968,8 +968,8 @@ public static class CorrectedScanPdfService
     /// </summary>
     private static bool IsLikelyPanelCorner(DarkComponent component, Bitmap source)
     {
-        var horizontalFirstHalf = component.CenterX < source.Width * 0.12f || component.CenterX > source.Width * 0.52f;
-        return component.CenterY > source.Height * 0.08f && component.CenterY < source.Height * 0.90f && horizontalFirstHalf;
+        var withinHorizontalBands = component.CenterX < source.Width * 0.12f || component.CenterX > source.Width * 0.52f;
+        return component.CenterY > source.Height * 0.08f && component.CenterY < source.Height * 0.90f && withinHorizontalBands;
     }
 
     /// <summary>

@@ -266,12 +266,12 @@ public static class OmrAutoScanService
             ? "QR did not include form version."
             : $"QR form: {qrFormVersion}.";
 
-        // formScan.FillGap carries the selection-score gap from TrySelectFormBubble rather than a
+        // formScan.SelectionScoreGap is the selection-score gap from TrySelectFormBubble rather than a
         // fill-ratio difference, which is why it is printed as a plain number.
         if (TryReadFormVersion(bitmap, qrBounds, out var formScan))
         {
             formVersion = formScan.FormVersion;
-            formSourceNote = $"Visual form: {formScan.FormVersion} (confidence {formScan.Confidence:P0}, fill {formScan.FillRatio:P0}, second {formScan.SecondChoice}, gap {formScan.FillGap:0.0}). QR form: {qrFormVersion ?? "-"}.";
+            formSourceNote = $"Visual form: {formScan.FormVersion} (confidence {formScan.Confidence:P0}, fill {formScan.FillRatio:P0}, second {formScan.SecondChoice}, gap {formScan.SelectionScoreGap:0.0}). QR form: {qrFormVersion ?? "-"}.";
 
             if (!string.IsNullOrWhiteSpace(qrFormVersion) &&
                 !string.Equals(formScan.FormVersion, qrFormVersion, StringComparison.OrdinalIgnoreCase))
@@ -280,7 +280,7 @@ public static class OmrAutoScanService
             }
             else
             {
-                log?.Invoke($"Page {pageNumber}: visual form detected as {formScan.FormVersion} ({formScan.Confidence:P0}, gap {formScan.FillGap:0.0}).");
+                log?.Invoke($"Page {pageNumber}: visual form detected as {formScan.FormVersion} ({formScan.Confidence:P0}, gap {formScan.SelectionScoreGap:0.0}).");
             }
         }
         else
@@ -496,7 +496,7 @@ public static class OmrAutoScanService
                 }
 
                 // The measured height of this row becomes the base for the next row's position.
-                float rowY = (float)scanCenters.Average(p => p.Y);
+                float rowY = scanCenters.Average(p => p.Y);
 
                 if (previousRowY.HasValue)
                 {
@@ -518,7 +518,7 @@ public static class OmrAutoScanService
                 var optionScores = new List<BubbleScore>();
                 // The smallest horizontal distance between neighbouring option centres caps how
                 // far refinement and measurement reach, keeping each option's search out of its
-                // neighbour's bubble; it is passed as the rowPitch argument of both calls.
+                // neighbour's bubble; it is passed as the neighborSpacing argument of both calls.
                 var scanRadiusLimit = Enumerable.Range(1, scanCenters.Length - 1)
                     .Select(index => Math.Abs(scanCenters[index].X - scanCenters[index - 1].X))
                     .DefaultIfEmpty(float.MaxValue)
@@ -724,7 +724,7 @@ public static class OmrAutoScanService
         // question by itself.
         var strongMark = isMarked && selectedScore.FillRatio >= 0.72f && selectedScore.Score >= pageThreshold + 90f && gap >= 45f;
         var weakMark = isMarked && selectedScore.FillRatio < WeakFillRatio;
-        var partialMark = isMarked && selectedScore.FillRatio >= WeakFillRatio && selectedScore.FillRatio < 0.50f;
+        var partialMark = isMarked && selectedScore.FillRatio >= WeakFillRatio && selectedScore.FillRatio < StrongFillRatio;
         var outsideInk = isMarked && selectedScore.InkOutsideBubble > MaxOutsideInkRatio && selectedScore.FillRatio < 0.72f && !strongMark;
         var strokeLike = isMarked && selectedScore.StrokeScore > 0.72f && selectedScore.FillRatio < WeakFillRatio && selectedScore.Contrast < 0.35f;
         var doubleMark = IsRealDoubleMark(best, second, pageThreshold, candidateMarks);
@@ -1099,14 +1099,13 @@ public static class OmrAutoScanService
         }
 
         var px = layout.PixelsPerPoint;
-        var innerWidth = layout.AnswerRight - layout.AnswerLeft;
+        var panelWidth = layout.AnswerRight - layout.AnswerLeft;
         var innerLeft = layout.AnswerLeft + 10f * px;
-        // innerRight holds a width, the panel width less 20 points, and is used as the total width
-        // the columns share.
-        var innerRight = innerWidth - 20f * px;
+        // innerWidth is the panel width less 20 points, the total width the columns share.
+        var innerWidth = panelWidth - 20f * px;
         var columnGap = 3f * px;
         var columns = Math.Clamp(activeColumnCount, 1, 4);
-        var columnWidth = (innerRight - columnGap * (columns - 1)) / columns;
+        var columnWidth = (innerWidth - columnGap * (columns - 1)) / columns;
         var columnLeft = innerLeft + columnIndex * (columnWidth + columnGap);
         var (rowY, rowPitch, _) = GetAnswerRowMetrics(layout, maxRowsPerColumn);
         var numberColumnWidth = 18f * px;
@@ -1213,8 +1212,7 @@ public static class OmrAutoScanService
         }
 
         var rowY = expectedCenters.Average(p => p.Y);
-        var lastOption = expectedCenters[^1].X;
-        var expectedStep = (lastOption - expectedCenters[0].X) / (OptionOffsets.Length - 1);
+        var expectedStep = (expectedCenters[^1].X - expectedCenters[0].X) / (OptionOffsets.Length - 1);
         if (expectedStep <= 0f)
         {
             return false;
@@ -1427,21 +1425,21 @@ public static class OmrAutoScanService
 
         if (TryDetectAnswerPanel(bitmap, out var panel))
         {
-            // columns here is the largest number of rows in any column, the same figure
+            // The largest number of rows in any column, the same figure
             // GetAnswerRowMetrics divides the panel height by.
-            var columns = Math.Max(1, SplitIntoFourColumns(Math.Max(1, questionCount)).Max());
+            var maxRowsPerColumn = Math.Max(1, SplitIntoFourColumns(Math.Max(1, questionCount)).Max());
             var px = panel.PixelsPerPoint;
             var innerTop = panel.Top + 10f * px;
             var innerBottom = panel.Bottom - 10f * px;
             var rowGap = 3f * px;
-            var bubbleDiameter = (Math.Max(1f, innerBottom - innerTop - 19f * px - 4f * px) - rowGap * (columns - 1)) / columns;
+            var bubbleDiameter = (Math.Max(1f, innerBottom - innerTop - 19f * px - 4f * px) - rowGap * (maxRowsPerColumn - 1)) / maxRowsPerColumn;
             if (!float.IsFinite(bubbleDiameter) || bubbleDiameter <= 0f)
             {
                 bubbleDiameter = 22f * px;
             }
 
             var rowPitch = bubbleDiameter + rowGap;
-            var firstRowTop = innerTop + 19f * px + 4f * px + (bubbleDiameter / 2f);
+            var firstRowCenterY = innerTop + 19f * px + 4f * px + (bubbleDiameter / 2f);
 
             if (log != null)
             {
@@ -1456,21 +1454,21 @@ public static class OmrAutoScanService
                 panel.Left + 10f * px,
                 panel.Right - 10f * px,
                 rowPitch,
-                firstRowTop,
+                firstRowCenterY,
                 px,
                 true);
         }
 
         // Of this fallback record ReadAnswers reads only RowPitch and IsDetected, because the
         // fixed-grid branch of GetBubbleCenter returns before any panel field is used.
-        var defaultLeft = (int)Math.Round(954 * scale);
-        var defaultTop = (int)Math.Round(1546 * scale);
-        var defaultRight = (int)Math.Round(70 * scale);
-        var defaultBottom = (int)Math.Round(1582 * scale);
-        var innerLeftDefault = defaultRight + (int)Math.Round(8 * scale);
-        var innerRightDefault = defaultBottom - (int)Math.Round(8 * scale);
+        var defaultTop = (int)Math.Round(954 * scale);
+        var defaultBottom = (int)Math.Round(1546 * scale);
+        var defaultLeft = (int)Math.Round(70 * scale);
+        var defaultRight = (int)Math.Round(1582 * scale);
+        var innerLeftDefault = defaultLeft + (int)Math.Round(8 * scale);
+        var innerRightDefault = defaultRight - (int)Math.Round(8 * scale);
         var rowHeightDefault = QuestionRowPitch * scale;
-        var firstRowTopDefault = FirstQuestionCenterY * scale;
+        var firstRowCenterYDefault = FirstQuestionCenterY * scale;
 
         if (log != null)
         {
@@ -1478,14 +1476,14 @@ public static class OmrAutoScanService
         }
 
         return new OmrLayout(
-            defaultRight,
             defaultLeft,
-            defaultBottom,
             defaultTop,
+            defaultRight,
+            defaultBottom,
             innerLeftDefault,
             innerRightDefault,
             rowHeightDefault,
-            firstRowTopDefault,
+            firstRowCenterYDefault,
             bitmap.Width / 595f,
             false);
     }
@@ -1502,7 +1500,7 @@ public static class OmrAutoScanService
         float InnerLeft,
         float InnerRight,
         float RowPitch,
-        float FirstRowTop,
+        float FirstRowCenterY,
         float PixelsPerPoint,
         bool IsDetected);
 
@@ -2002,9 +2000,9 @@ public static class OmrAutoScanService
         result = default;
 
         var px = bitmap.Width / BasePageWidth;
-        var pointsPerPixelScale = bitmap.Width / 595f;
+        var pixelsPerPoint = bitmap.Width / 595f;
 
-        if (TryReadFormVersionFromDetectedRow(bitmap, qrBounds, pointsPerPixelScale, out var detectedResult))
+        if (TryReadFormVersionFromDetectedRow(bitmap, qrBounds, pixelsPerPoint, out var detectedResult))
         {
             result = detectedResult;
             return true;
@@ -2013,12 +2011,12 @@ public static class OmrAutoScanService
         // Fall back to the expected form-bubble row about 18pt above the QR code.
         var centerY = qrBounds == null
             ? 342f * px
-            : qrBounds.Value.Top - (18f * pointsPerPixelScale);
+            : qrBounds.Value.Top - (18f * pixelsPerPoint);
         // Without QR bounds, fixed base-page positions stand in for the row's location.
         var firstCenterX = qrBounds == null
             ? 612f * px
-            : qrBounds.Value.Left + (8f * pointsPerPixelScale);
-        var spacing = 18f * pointsPerPixelScale;
+            : qrBounds.Value.Left + (8f * pixelsPerPoint);
+        var spacing = 18f * pixelsPerPoint;
         var bubbles = new List<BubbleScore>();
 
         for (var index = 0; index < FormVersions.Length; index++)
@@ -2026,7 +2024,7 @@ public static class OmrAutoScanService
             var x = firstCenterX + index * spacing;
             // Each fallback search spans 8 points around the model centre; on a 1700-wide page
             // that is about 22.9 pixels with a step of 6, so 64 positions per bubble.
-            var measured = SearchBubbleNear(bitmap, x, centerY, 8f * pointsPerPixelScale);
+            var measured = SearchBubbleNear(bitmap, x, centerY, 8f * pixelsPerPoint);
             bubbles.Add(new BubbleScore(
                 FormVersions[index],
                 measured.Score,
@@ -2053,7 +2051,7 @@ public static class OmrAutoScanService
     /// of four with a step between 11 and 26 points is measured in small windows and handed to
     /// TrySelectFormBubble.
     /// </summary>
-    private static bool TryReadFormVersionFromDetectedRow(Bitmap bitmap, RectangleF? qrBounds, float pointsPerPixelScale, out FormScanResult result)
+    private static bool TryReadFormVersionFromDetectedRow(Bitmap bitmap, RectangleF? qrBounds, float pixelsPerPoint, out FormScanResult result)
     {
         result = default;
         if (qrBounds == null)
@@ -2062,12 +2060,12 @@ public static class OmrAutoScanService
         }
 
         var qr = qrBounds.Value;
-        var searchMinX = Math.Max(0, (int)Math.Floor(qr.Left - 42f * pointsPerPixelScale));
-        var searchMaxX = Math.Min(bitmap.Width, (int)Math.Ceiling(qr.Right + 42f * pointsPerPixelScale));
-        var searchMinY = Math.Max(0, (int)Math.Floor(qr.Top - 42f * pointsPerPixelScale));
-        var searchMaxY = Math.Max(searchMinY + 1, (int)Math.Ceiling(qr.Top - 4f * pointsPerPixelScale));
-        var minBubbleSize = 7f * pointsPerPixelScale;
-        var maxBubbleSize = 22f * pointsPerPixelScale;
+        var searchMinX = Math.Max(0, (int)Math.Floor(qr.Left - 42f * pixelsPerPoint));
+        var searchMaxX = Math.Min(bitmap.Width, (int)Math.Ceiling(qr.Right + 42f * pixelsPerPoint));
+        var searchMinY = Math.Max(0, (int)Math.Floor(qr.Top - 42f * pixelsPerPoint));
+        var searchMaxY = Math.Max(searchMinY + 1, (int)Math.Ceiling(qr.Top - 4f * pixelsPerPoint));
+        var minBubbleSize = 7f * pixelsPerPoint;
+        var maxBubbleSize = 22f * pixelsPerPoint;
 
         var candidates = FindDarkComponents(bitmap, searchMinX, searchMinY, searchMaxX, searchMaxY, 185)
             .Where(c => c.Width >= minBubbleSize && c.Height >= minBubbleSize)
@@ -2077,7 +2075,7 @@ public static class OmrAutoScanService
                 var ratio = c.Width / (float)Math.Max(1, c.Height);
                 return ratio >= 0.55f && ratio <= 1.8f;
             })
-            .Where(c => Math.Abs(c.CenterY - (qr.Top - 18f * pointsPerPixelScale)) <= 14f * pointsPerPixelScale)
+            .Where(c => Math.Abs(c.CenterY - (qr.Top - 18f * pixelsPerPoint)) <= 14f * pixelsPerPoint)
             .OrderBy(c => c.CenterX)
             .ToList();
 
@@ -2092,7 +2090,7 @@ public static class OmrAutoScanService
         {
             var group = candidates.Skip(start).Take(FormVersions.Length).ToArray();
             var step = (group[^1].CenterX - group[0].CenterX) / (FormVersions.Length - 1);
-            if (step < 11f * pointsPerPixelScale || step > 26f * pointsPerPixelScale)
+            if (step < 11f * pixelsPerPoint || step > 26f * pixelsPerPoint)
             {
                 continue;
             }
@@ -2102,7 +2100,7 @@ public static class OmrAutoScanService
             var yError = group.Select(c => Math.Abs(c.CenterY - averageY)).Sum();
             // Vertical scatter costs 1.5 times horizontal scatter, and the step's distance from 18
             // points is added once.
-            var error = xError + yError * 1.5f + Math.Abs(step - 18f * pointsPerPixelScale);
+            var error = xError + yError * 1.5f + Math.Abs(step - 18f * pixelsPerPoint);
             if (error < bestError)
             {
                 bestError = error;
@@ -2120,7 +2118,7 @@ public static class OmrAutoScanService
         {
             var centerX = bestGroup[index].CenterX;
             var centerY = bestGroup[index].CenterY;
-            var measured = SearchBubbleNear(bitmap, centerX, centerY, 4f * pointsPerPixelScale);
+            var measured = SearchBubbleNear(bitmap, centerX, centerY, 4f * pixelsPerPoint);
             bubbles.Add(new BubbleScore(
                 FormVersions[index],
                 measured.Score,
@@ -2163,19 +2161,19 @@ public static class OmrAutoScanService
         var best = ranked[0];
         var second = ranked[1];
         var fillGap = best.FillRatio - second.FillRatio;
-        var banditGap = GetFormSelectionScore(best) - GetFormSelectionScore(second);
+        var selectionScoreGap = GetFormSelectionScore(best) - GetFormSelectionScore(second);
         var confidence = Math.Clamp(
             (best.FillRatio / StrongFillRatio) * 0.35f +
-            (banditGap / 95f) * 0.40f +
+            (selectionScoreGap / 95f) * 0.40f +
             best.BubbleQuality * 0.25f,
             0f,
             1f);
-        if (best.FillRatio < 0.22f || (fillGap < 0.045f && banditGap < 18f) || confidence < 0.48f)
+        if (best.FillRatio < 0.22f || (fillGap < 0.045f && selectionScoreGap < 18f) || confidence < 0.48f)
         {
             return false;
         }
 
-        result = new FormScanResult(best.Option, confidence, best.FillRatio, second.Option, banditGap);
+        result = new FormScanResult(best.Option, confidence, best.FillRatio, second.Option, selectionScoreGap);
         return true;
     }
 
@@ -2281,10 +2279,10 @@ public static class OmrAutoScanService
     /// with a neighbour spacing of 60: the reach is min(10, 13.2) = 10 with steps of 1.5, so 14
     /// positions are tried.
     /// </summary>
-    private static PointF RefineBubbleCenter(Bitmap bitmap, PointF expected, float rowPitch)
+    private static PointF RefineBubbleCenter(Bitmap bitmap, PointF expected, float neighborSpacing)
     {
         var px = Math.Max(0.5f, bitmap.Width / BasePageWidth);
-        var rowLimit = float.IsFinite(rowPitch) ? Math.Min(10f * px, rowPitch * 0.22f) : 10f * px;
+        var rowLimit = float.IsFinite(neighborSpacing) ? Math.Min(10f * px, neighborSpacing * 0.22f) : 10f * px;
         var searchRadius = Math.Max(3f * px, rowLimit);
         var searchStep = Math.Max(1f, 1.5f * px);
         var bestCenter = expected;
@@ -2299,7 +2297,7 @@ public static class OmrAutoScanService
                 continue;
             }
 
-            var ringScore = SampleBubbleCenterScore(bitmap, candidateX, candidateY, rowPitch);
+            var ringScore = SampleBubbleCenterScore(bitmap, candidateX, candidateY, neighborSpacing);
             var distancePenalty = Math.Abs(dx) * 0.18f;
             var adjustedScore = ringScore - distancePenalty;
             if (adjustedScore > bestScore)
@@ -2318,20 +2316,20 @@ public static class OmrAutoScanService
     /// ring are ignored. Example at scale 1 with spacing 60: ring 12 to 19.2, disc 6.6. Blue pixels
     /// count as paper.
     /// </summary>
-    private static float SampleBubbleCenterScore(Bitmap bitmap, float centerX, float centerY, float rowPitch)
+    private static float SampleBubbleCenterScore(Bitmap bitmap, float centerX, float centerY, float neighborSpacing)
     {
         var px = Math.Max(0.5f, bitmap.Width / BasePageWidth);
         var innerRadius = 12f * px;
         var outerRadius = 21f * px;
-        if (float.IsFinite(rowPitch))
+        if (float.IsFinite(neighborSpacing))
         {
-            outerRadius = Math.Min(outerRadius, rowPitch * 0.32f);
+            outerRadius = Math.Min(outerRadius, neighborSpacing * 0.32f);
             innerRadius = Math.Min(innerRadius, outerRadius * 0.68f);
         }
-        var ringInner = innerRadius * 0.55f;
+        var centerDiscRadius = innerRadius * 0.55f;
         var ringOuterSquared = outerRadius * outerRadius;
         var ringInnerSquared = innerRadius * innerRadius;
-        var centerInnerSquared = ringInner * ringInner;
+        var centerDiscRadiusSquared = centerDiscRadius * centerDiscRadius;
 
         var ringSum = 0f;
         var centerSum = 0f;
@@ -2361,7 +2359,7 @@ public static class OmrAutoScanService
                     ringSum += ink;
                     ringSamples++;
                 }
-                else if (distanceSquared <= centerInnerSquared)
+                else if (distanceSquared <= centerDiscRadiusSquared)
                 {
                     centerSum += ink;
                     centerSamples++;
@@ -2385,17 +2383,17 @@ public static class OmrAutoScanService
     /// reach min(22, 20) = 20 with a step of 2, so 21 positions, and rings are capped at an outer
     /// radius of 25.2.
     /// </summary>
-    private static MeasuredBubble MeasureBubbleScore(Bitmap bitmap, float centerX, float centerY, float rowPitch = float.MaxValue)
+    private static MeasuredBubble MeasureBubbleScore(Bitmap bitmap, float centerX, float centerY, float neighborSpacing = float.MaxValue)
     {
         var px = Math.Max(0.5f, bitmap.Width / BasePageWidth);
         var searchRadius = Math.Max(8, (int)Math.Round(22f * px));
         // Cap the search window to a third of the local spacing and limit the
         // outer measurement ring so neighboring marks are not picked up.
-        var allowedVerticalOffset = float.MaxValue;
-        if (float.IsFinite(rowPitch))
+        var maxOutsideRadius = float.MaxValue;
+        if (float.IsFinite(neighborSpacing))
         {
-            searchRadius = Math.Max(4, Math.Min(searchRadius, (int)Math.Round(rowPitch / 3f)));
-            allowedVerticalOffset = rowPitch * 0.42f;
+            searchRadius = Math.Max(4, Math.Min(searchRadius, (int)Math.Round(neighborSpacing / 3f)));
+            maxOutsideRadius = neighborSpacing * 0.42f;
         }
 
         var searchStep = Math.Max(1, (int)Math.Round(2f * px));
@@ -2409,7 +2407,7 @@ public static class OmrAutoScanService
             var candidateX = centerX + dx;
             // Keep the candidate at the same vertical center as the expected row.
             var candidateY = centerY;
-            var measured = AnalyzeBubble(bitmap, candidateX, candidateY, allowedVerticalOffset);
+            var measured = AnalyzeBubble(bitmap, candidateX, candidateY, maxOutsideRadius);
             if (!float.IsFinite(measured.Score) || measured.Score <= bestScore)
             {
                 continue;
@@ -2481,13 +2479,13 @@ public static class OmrAutoScanService
                     scores.Sort();
                     // The median, not a sum, is compared, so a few inked or noisy rings cannot
                     // pull the alignment; on ties the first transform tried is kept.
-                    var scoreSum = scores[scores.Count / 2];
-                    if (scoreSum <= bestScore)
+                    var medianScore = scores[scores.Count / 2];
+                    if (medianScore <= bestScore)
                     {
                         continue;
                     }
 
-                    bestScore = scoreSum;
+                    bestScore = medianScore;
                     best = transform;
                 }
             }
@@ -2834,7 +2832,7 @@ public static class OmrAutoScanService
         float BubbleRadius = 0,
         float OutsideRadius = 0);
     /// <summary>
-    /// Chosen form letter with its confidence and fill, the runner-up letter, and in FillGap the
+    /// Chosen form letter with its confidence and fill, the runner-up letter, and the
     /// selection-score gap between them.
     /// </summary>
     private readonly record struct FormScanResult(
@@ -2842,7 +2840,7 @@ public static class OmrAutoScanService
         float Confidence,
         float FillRatio,
         string SecondChoice,
-        float FillGap);
+        float SelectionScoreGap);
 
     /// <summary>
     /// Mutable per-question result; DetectedAnswer '-' means blank or rejected, and IsAmbiguous is
