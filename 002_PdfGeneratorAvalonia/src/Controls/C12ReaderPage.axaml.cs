@@ -306,7 +306,7 @@ public partial class C12ReaderPage : UserControl
         // The DPI is chosen so that the width comes out at 48 pixels, since 48 × 72 = 3456; the
         // height keeps the aspect ratio, e.g. 792 × (3456 / 612) / 72 ≈ 62 pixels for a 612×792
         // page.
-        float dpi = 3456f / (float)size.Width;
+        float dpi = 3456f / size.Width;
         int w = 48;
         int h = Math.Max(1, (int)(size.Height * dpi / 72f));
         var sd = (System.Drawing.Bitmap)pdf.Render(pageIdx, w, h, dpi, dpi, false);
@@ -477,7 +477,7 @@ public partial class C12ReaderPage : UserControl
             Template = modelResult,
             Confidence = 100,
             ModelResult = modelResult,
-            TopMatches = models.Select((name, index) => (name, (float)(index == (pageIdxInPdf % models.Length) ? 0.99f : 0.01f))).Concat(new[] { ("H", 0f) }).Take(5).ToList()
+            TopMatches = models.Select((name, index) => (name, index == (pageIdxInPdf % models.Length) ? 0.99f : 0.01f)).Concat(new[] { ("H", 0f) }).Take(5).ToList()
         };
     }
 

@@ -283,8 +283,8 @@ namespace PdfGeneratorAvalonia.Controls
                     _pages.Add(new PageThumbData
                     {
                         SourceIndex = i,
-                        PdfW = (float)sz.Width,
-                        PdfH = (float)sz.Height,
+                        PdfW = sz.Width,
+                        PdfH = sz.Height,
                         SdBitmap = sdBmp,
                         AvBitmap = avBmp
                     });
