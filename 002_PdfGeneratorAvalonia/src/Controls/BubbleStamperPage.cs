@@ -18,7 +18,7 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using PdfiumViewer;
 using System.Linq;
-using A = BubbleStamper;
+using BubbleStamper;
 
 namespace PdfGeneratorAvalonia.Controls;
 
@@ -60,13 +60,13 @@ public partial class BubbleStamperPage : UserControl
     /// Marks for every page, each tagged with its page index and stored in PDF points with a
     /// bottom-left origin.
     /// </summary>
-    private readonly List<A.StampInfo> _stamps = new();
+    private readonly List<StampInfo> _stamps = new();
     /// <summary>
     /// Each entry is a full deep copy of _stamps taken before an edit, not a single operation.
     /// </summary>
-    private readonly Stack<List<A.StampInfo>> _undoStack = new();
-    private readonly Stack<List<A.StampInfo>> _redoStack = new();
-    private A.StampType _stampType = A.StampType.Black;
+    private readonly Stack<List<StampInfo>> _undoStack = new();
+    private readonly Stack<List<StampInfo>> _redoStack = new();
+    private StampType _stampType = StampType.Black;
     private float _stampRadiusPt = 7f;
     private bool _eraserMode;
 
@@ -74,7 +74,7 @@ public partial class BubbleStamperPage : UserControl
     {
         // Must run first so that the named controls used by the calls below exist.
         InitializeComponent();
-        SetStampSelection(A.StampType.Black);
+        SetStampSelection(StampType.Black);
         UpdateLabels();
         UpdateStampButtons();
     }
@@ -104,11 +104,11 @@ public partial class BubbleStamperPage : UserControl
 
     private void StampButton_Click(object? sender, RoutedEventArgs e)
     {
-        if (sender == StampAButton) SetStampSelection(A.StampType.A);
-        else if (sender == StampBButton) SetStampSelection(A.StampType.B);
-        else if (sender == StampCButton) SetStampSelection(A.StampType.C);
-        else if (sender == StampDButton) SetStampSelection(A.StampType.D);
-        else if (sender == StampBlackButton) SetStampSelection(A.StampType.Black);
+        if (sender == StampAButton) SetStampSelection(StampType.A);
+        else if (sender == StampBButton) SetStampSelection(StampType.B);
+        else if (sender == StampCButton) SetStampSelection(StampType.C);
+        else if (sender == StampDButton) SetStampSelection(StampType.D);
+        else if (sender == StampBlackButton) SetStampSelection(StampType.Black);
     }
 
     private void EraserButton_Click(object? sender, RoutedEventArgs e)
@@ -190,7 +190,7 @@ public partial class BubbleStamperPage : UserControl
         }
 
         PushUndo();
-        _stamps.Add(new A.StampInfo
+        _stamps.Add(new StampInfo
         {
             PageIndex = _pageIndex,
             PdfX = pdfX,
@@ -277,7 +277,7 @@ public partial class BubbleStamperPage : UserControl
         UpdateLabels();
     }
 
-    private void SetStampSelection(A.StampType type)
+    private void SetStampSelection(StampType type)
     {
         _stampType = type;
         // Choosing any mark type leaves eraser mode.
@@ -294,11 +294,11 @@ public partial class BubbleStamperPage : UserControl
         var darkBorder = Color.Parse("#111827");
 
         // No chip shows as selected while the eraser is active.
-        ConfigureStampButton(StampAButton, _stampType == A.StampType.A && !_eraserMode, green, white, border, darkBorder);
-        ConfigureStampButton(StampBButton, _stampType == A.StampType.B && !_eraserMode, green, white, border, darkBorder);
-        ConfigureStampButton(StampCButton, _stampType == A.StampType.C && !_eraserMode, green, white, border, darkBorder);
-        ConfigureStampButton(StampDButton, _stampType == A.StampType.D && !_eraserMode, green, white, border, darkBorder);
-        ConfigureStampButton(StampBlackButton, _stampType == A.StampType.Black && !_eraserMode, green, white, border, darkBorder);
+        ConfigureStampButton(StampAButton, _stampType == StampType.A && !_eraserMode, green, white, border, darkBorder);
+        ConfigureStampButton(StampBButton, _stampType == StampType.B && !_eraserMode, green, white, border, darkBorder);
+        ConfigureStampButton(StampCButton, _stampType == StampType.C && !_eraserMode, green, white, border, darkBorder);
+        ConfigureStampButton(StampDButton, _stampType == StampType.D && !_eraserMode, green, white, border, darkBorder);
+        ConfigureStampButton(StampBlackButton, _stampType == StampType.Black && !_eraserMode, green, white, border, darkBorder);
 
         EraserButton.Background = _eraserMode ? new SolidColorBrush(Color.Parse("#D9FBEA")) : Brushes.White;
         EraserButton.BorderBrush = _eraserMode ? new SolidColorBrush(Color.Parse("#86E8BF")) : new SolidColorBrush(border);
@@ -356,7 +356,7 @@ public partial class BubbleStamperPage : UserControl
         UpdateLabels();
     }
 
-    private Control CreateStampVisual(A.StampInfo stamp)
+    private Control CreateStampVisual(StampInfo stamp)
     {
         // Converts the mark from points to pixels at the current DPI and offsets by the radius so
         // the circle is centred. A 7 pt radius at 150 DPI is about 14.6 px.
@@ -375,7 +375,7 @@ public partial class BubbleStamperPage : UserControl
             VerticalAlignment = VerticalAlignment.Top
         };
 
-        if (stamp.Type == A.StampType.Black)
+        if (stamp.Type == StampType.Black)
         {
             border.Background = Brushes.Black;
             border.BorderBrush = Brushes.Black;
@@ -555,13 +555,13 @@ public partial class BubbleStamperPage : UserControl
     /// iTextSharp uses the same bottom-left point coordinates as StampInfo, so X and Y are used
     /// without conversion.
     /// </summary>
-    private static void WritePdfStamp(iTextSharp.text.pdf.PdfContentByte cb, A.StampInfo s)
+    private static void WritePdfStamp(iTextSharp.text.pdf.PdfContentByte cb, StampInfo s)
     {
         var x = s.PdfX;
         var y = s.PdfY;
         var r = s.RadiusPt;
 
-        if (s.Type == A.StampType.Black)
+        if (s.Type == StampType.Black)
         {
             cb.SetColorFill(iTextSharp.text.BaseColor.Black);
             cb.Circle(x, y, r);
@@ -591,7 +591,7 @@ public partial class BubbleStamperPage : UserControl
         _undoStack.Push(CloneStamps(_stamps));
     }
 
-    private void RestoreStampState(List<A.StampInfo> state)
+    private void RestoreStampState(List<StampInfo> state)
     {
         _stamps.Clear();
         // Clones again so the stored snapshot is never shared with the live list.
@@ -599,7 +599,7 @@ public partial class BubbleStamperPage : UserControl
         RefreshOverlay();
     }
 
-    private static List<A.StampInfo> CloneStamps(IEnumerable<A.StampInfo> stamps) => stamps.Select(s => s.Clone()).ToList();
+    private static List<StampInfo> CloneStamps(IEnumerable<StampInfo> stamps) => stamps.Select(s => s.Clone()).ToList();
 
     private static float Dist(float x1, float y1, float x2, float y2)
     {
