@@ -112,7 +112,7 @@ namespace PdfGeneratorAvalonia.Controls
             return false;
         }
 
-        private static System.Drawing.PointF SP(float x, float y, float s) =>
+        private static System.Drawing.PointF ScaledPoint(float x, float y, float s) =>
             new System.Drawing.PointF(x * s, y * s);
 
         private static float GetSearchRadius(float dpi, bool outer)

@@ -551,12 +551,12 @@ public partial class C12ReaderPage : UserControl
         {
             Outer = new List<C12TemplatePoint>
             {
-                new() { Name = "Top Left",     Point = SP(560f,  654f, s) },
-                new() { Name = "Top Right",    Point = SP(2159f, 654f, s) },
-                new() { Name = "Middle Left",  Point = SP(560f,  1759f, s) },
-                new() { Name = "Middle Right", Point = SP(2159f, 1759f, s) },
-                new() { Name = "Bottom Left",  Point = SP(560f,  2864f, s) },
-                new() { Name = "Bottom Right", Point = SP(2159f, 2864f, s) }
+                new() { Name = "Top Left",     Point = ScaledPoint(560f,  654f, s) },
+                new() { Name = "Top Right",    Point = ScaledPoint(2159f, 654f, s) },
+                new() { Name = "Middle Left",  Point = ScaledPoint(560f,  1759f, s) },
+                new() { Name = "Middle Right", Point = ScaledPoint(2159f, 1759f, s) },
+                new() { Name = "Bottom Left",  Point = ScaledPoint(560f,  2864f, s) },
+                new() { Name = "Bottom Right", Point = ScaledPoint(2159f, 2864f, s) }
             },
             Inner = new List<C12TemplatePoint>(),
             ModelCircles = new List<C12TemplatePoint>()  // fallback: no inner circles
