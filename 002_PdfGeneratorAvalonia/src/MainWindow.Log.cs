@@ -2,33 +2,7 @@
  * Appends one colour-coded entry to the window's activity log and scrolls so the newest entry
  * stays in view.
  */
-using System;
-using System.Collections.Concurrent;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Platform.Storage;
-using Avalonia.Threading;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
-using ListBoxItem = Avalonia.Controls.ListBoxItem;
-using Image = Avalonia.Controls.Image;
-using PdfGeneratorAvalonia.Controls;
-using PdfSharp.Drawing;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using PdfiumViewer;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Printing;
-using System.Threading.Channels;
-using System.Runtime.CompilerServices;
-using Avalonia.Styling;
-using System.Windows.Forms;
 
 namespace PdfGeneratorAvalonia;
 
