@@ -178,12 +178,10 @@ public sealed class AssignViewModel : ViewModelBase
     // ── Pagination ────────────────────────────────────────────────────────────
     public int CurrentPage => _currentPage;
     /// <summary>
-    /// Counts pages from the unassigned list under the unassigned search, as BuildPage filters it,
+    /// Counts pages from the unassigned rows that the search matches, the rows BuildPage pages,
     /// with at least one page: 23 students gives ceil(2.3) = 3 pages, and 0 students gives 1 page.
     /// </summary>
-    public int TotalPages => Math.Max(1, (int)Math.Ceiling(_allUnassigned.Count(s => string.IsNullOrWhiteSpace(_unassignedSearch) ||
-        s.FullName.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase) ||
-        s.StudentNumber.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase)) / (double)PageSize));
+    public int TotalPages => Math.Max(1, (int)Math.Ceiling(SearchedUnassigned().Count() / (double)PageSize));
     public string PageDisplay => $"{_currentPage} / {TotalPages}";
     public int UnassignedCount => _allUnassigned.Count;
 
@@ -315,17 +313,24 @@ public sealed class AssignViewModel : ViewModelBase
         PrevPageCmd.RaiseCanExecuteChanged();
     }
 
-    private void BuildPage()
+    /// <summary>
+    /// The unassigned rows that the unassigned search matches, by name or student number.
+    /// </summary>
+    private IEnumerable<StudentHallRow> SearchedUnassigned()
     {
         IEnumerable<StudentHallRow> filtered = _allUnassigned;
         if (!string.IsNullOrWhiteSpace(_unassignedSearch))
             filtered = filtered.Where(s =>
                 s.FullName.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase) ||
                 s.StudentNumber.Contains(_unassignedSearch, StringComparison.OrdinalIgnoreCase));
+        return filtered;
+    }
 
+    private void BuildPage()
+    {
         // With page 2 and PageSize 10, this skips 10 rows and takes up to 10, so rows 11–20 are
         // shown.
-        var page = filtered.Skip((_currentPage - 1) * PageSize).Take(PageSize);
+        var page = SearchedUnassigned().Skip((_currentPage - 1) * PageSize).Take(PageSize);
         _pagedUnassigned.Clear();
         foreach (var s in page) _pagedUnassigned.Add(s);
     }
