@@ -617,22 +617,14 @@ public sealed class OmrViewModel : ViewModelBase
                 await ProcessScannedPagesAsync(pages);
             }
 
-            // The signature is read after processing, so it reflects the file's final state. A
-            // file deleted in the meantime gives null and nothing is recorded. If decoding throws,
-            // the catch below logs it and records the file too, so it is retried only once it
-            // changes.
-            lock (_scannerInboxQueued)
-            {
-                var signature = GetScannerInboxFileSignature(path);
-                if (signature is not null)
-                    _scannerInboxProcessed[path] = signature;
-            }
+            // If decoding throws, the catch below logs it and records the file too, so it is
+            // retried only once it changes.
+            RecordScannerInboxFileProcessed(path);
         }
         catch (Exception ex)
         {
             AddLog($"Scanner job file could not be read: {Path.GetFileName(path)}: {ex.Message}");
-            lock (_scannerInboxQueued)
-                if (GetScannerInboxFileSignature(path) is { } signature) _scannerInboxProcessed[path] = signature;
+            RecordScannerInboxFileProcessed(path);
         }
         finally
         {
@@ -655,6 +647,20 @@ public sealed class OmrViewModel : ViewModelBase
                extension.Equals(".bmp", StringComparison.OrdinalIgnoreCase) ||
                extension.Equals(".tif", StringComparison.OrdinalIgnoreCase) ||
                extension.Equals(".tiff", StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// The signature is read after processing, so it reflects the file's final state. A file
+    /// deleted in the meantime gives null and nothing is recorded.
+    /// </summary>
+    private void RecordScannerInboxFileProcessed(string path)
+    {
+        lock (_scannerInboxQueued)
+        {
+            var signature = GetScannerInboxFileSignature(path);
+            if (signature is not null)
+                _scannerInboxProcessed[path] = signature;
+        }
     }
 
     /// <summary>
