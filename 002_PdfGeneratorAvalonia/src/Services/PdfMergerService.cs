@@ -89,23 +89,27 @@ public class PdfMergerService
             _cancelRequested = true;
             if (_activeQueues is not null)
             {
-                foreach (var queue in _activeQueues)
-                {
-                    try
-                    {
-                        // Completing the queue wakes a worker that is blocked waiting on an empty
-                        // queue. A failure is only logged, so the remaining queues still get
-                        // completed.
-                        queue.CompleteAdding();
-                    }
-                    catch (InvalidOperationException ex)
-                    {
-                        AppLog.Warning(
-                            "print.queue.complete_failed",
-                            "Print queue was already completed.",
-                            ex);
-                    }
-                }
+                CompleteQueues(_activeQueues);
+            }
+        }
+    }
+
+    private static void CompleteQueues(IEnumerable<BlockingCollection<HallPrintJob>> queues)
+    {
+        foreach (var queue in queues)
+        {
+            try
+            {
+                // Completing the queue wakes a worker that is blocked waiting on an empty queue. A
+                // failure is only logged, so the remaining queues still get completed.
+                queue.CompleteAdding();
+            }
+            catch (InvalidOperationException ex)
+            {
+                AppLog.Warning(
+                    "print.queue.complete_failed",
+                    "Print queue was already completed.",
+                    ex);
             }
         }
     }
@@ -264,20 +268,7 @@ public class PdfMergerService
             {
                 // Completing each queue lets its worker print the jobs still waiting and then leave
                 // its loop, also when a hall failed to generate and the loop above threw.
-                foreach (var queue in printingQueues!)
-                {
-                    try
-                    {
-                        queue.CompleteAdding();
-                    }
-                    catch (InvalidOperationException ex)
-                    {
-                        AppLog.Warning(
-                            "print.queue.complete_failed",
-                            "Print queue was already completed.",
-                            ex);
-                    }
-                }
+                CompleteQueues(printingQueues!);
 
                 // Blocks the calling thread until every printer has finished or stopped.
                 foreach (var printer in printers!)
